@@ -254,7 +254,7 @@ public sealed class PhoneMedia : IDisposable
                 nextPreview=now+1f/mod.Sounds.Preferences.PhotoFps;
                 // Preview frames are only displayed; the callback refreshes the UI once, on the
                 // first preview.
-                Camera.Capture(screen,false,FrontCamera,false,_=>{if(firstPreview)mod.RefreshApp();},preview:true);
+                Camera.Capture(screen,false,FrontCamera,false,_=>{if(firstPreview)mod.RefreshApp();},photoPreview:true);
             }
         }
     }

@@ -30,6 +30,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(BravoLia.Telephone.PhoneMod), "Telephone", "1.0.0", "BravoLia")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
 namespace BravoLia.Telephone;
 
 /// <summary>
