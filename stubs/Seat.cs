@@ -7,8 +7,8 @@ namespace Stubs;
 public sealed class Seat
 {
     public static Seat Current { get; private set; } = new("default");
-    /// <summary>Called each time a seat is entered, so a host program can switch its own statics.</summary>
-    public static Action<Seat> Entering;
+    /// <summary>Called with the seat left and the seat entered, so a host program can switch its own statics.</summary>
+    public static Action<Seat, Seat> Entering;
     public readonly string Name;
     private readonly Dictionary<Type, object> state = [];
     private readonly Queue<Action> inbox = new();
@@ -26,7 +26,7 @@ public sealed class Seat
     {
         Seat previous = Current;
         Current = this;
-        Entering?.Invoke(this);
+        Entering?.Invoke(previous, this);
         return previous;
     }
 
