@@ -104,8 +104,9 @@ public sealed class PhoneLobby : IDisposable
     /// <summary>Presses the first drawn button whose label contains text; false when there is none.</summary>
     public bool Press(PhonePlayer p, string text)
     {
-        var match = Labels(p).FirstOrDefault(b => b.label == text);
-        if (match.button == null) match = Labels(p).FirstOrDefault(b => b.label.Contains(text));
+        var labels = Labels(p);
+        var match = labels.FirstOrDefault(b => b.label == text);
+        if (match.button == null) match = labels.FirstOrDefault(b => b.label.Contains(text));
         if (match.button == null) return false;
         p.Seat.Run(() => match.button.onClick.Invoke());
         return true;
