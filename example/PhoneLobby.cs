@@ -145,7 +145,7 @@ public sealed class PhoneLobby : IDisposable
         foreach (var e in page.Elements)
         {
             if (e is FunctionElement f && f.ElementName == name) return f;
-            if (e is Page child && Find(child, name, seen) is { } inner) return inner;
+            if (e is PageLinkElement link && Find(link.LinkedPage, name, seen) is { } inner) return inner;
         }
         return null;
     }

@@ -752,7 +752,7 @@ public sealed class PhoneApp
 		ContactAvatar(contact, contact.Name, 0f, 200f, 145f, Color.white);
 		surface.Tile("phone", T("Appeler"), -180f, -5f, ContactGreen, () => mod.Request("call", number), Ink);
 		surface.Tile("messages", "SMS", 0f, -5f, Blue, () => { body = attached = ""; Go("compose"); }, Ink);
-		surface.Tile("camera", T("Visio"), 180f, -5f, Navy, () => mod.Request("call", number, video: true), Ink);
+		surface.Tile("camera", T("Visio"), 180f, -5f, Navy, () => mod.Request("call", number, enabled: true), Ink);
 		surface.Button(contact.Photo == "" ? T("Ajouter une photo") : T("Changer la photo"), -65f, -170f, 395f, 60f, () => Go("contactPhoto"), Navy);
 		// Sending "contactPhoto" with no id removes the photo.
 		if (contact.Photo != "") surface.Button(T("Retirer"), 220f, -170f, 110f, 60f, () => mod.Request("contactPhoto", number), ContactRed);
@@ -873,7 +873,7 @@ public sealed class PhoneApp
 	/// </summary>
 	private void DialCall(bool video)
 	{
-		try { PhoneDial.Parse(number, out _); mod.Request("call", number, video: video); }
+		try { PhoneDial.Parse(number, out _); mod.Request("call", number, enabled: video); }
 		catch (Exception exception) { mod.LocalStatus(S(exception.Message)); }
 	}
 	/// <summary>
@@ -1003,22 +1003,22 @@ public sealed class PhoneApp
 		{
 			if (call.Incoming)
 			{
-				surface.Tile("phone", T("Refuser"), -150f, -270f, red, () => mod.Request("reject", callId: call.Id));
+				surface.Tile("phone", T("Refuser"), -150f, -270f, red, () => mod.Request("reject", call: call.Id));
 				// Answering keeps the requested video; the extra button below answers in audio
 				// only.
-				surface.Tile("phone", call.VideoRequested ? T("Avec caméra") : T("Répondre"), 150f, -270f, green, () => mod.Request("answer", callId: call.Id, video: call.VideoRequested));
-				if (call.VideoRequested) surface.Button(T("Répondre en audio"), 0f, -135f, 430f, 60f, () => mod.Request("answer", callId: call.Id, video: false), dark);
+				surface.Tile("phone", call.VideoRequested ? T("Avec caméra") : T("Répondre"), 150f, -270f, green, () => mod.Request("answer", call: call.Id, enabled: call.VideoRequested));
+				if (call.VideoRequested) surface.Button(T("Répondre en audio"), 0f, -135f, 430f, 60f, () => mod.Request("answer", call: call.Id, enabled: false), dark);
 			}
-			else surface.Tile("phone", T("Annuler"), 0f, -270f, red, () => mod.Request("hangup", callId: call.Id));
+			else surface.Tile("phone", T("Annuler"), 0f, -270f, red, () => mod.Request("hangup", call: call.Id));
 		}
 		else if (call.State == "Active")
 		{
 			// The mic toggle acts locally through the mod and does not send a request.
 			surface.Tile("microphone", mod.CallMicMuted ? T("Micro coupé") : T("Micro"), -180f, -195f, mod.CallMicMuted ? green : dark, mod.ToggleCallMicrophone);
 			// Speaker and camera requests carry the wanted new state in the video argument.
-			surface.Tile("speaker", T("Haut-parleur"), 0f, -195f, call.Speaker ? green : dark, () => mod.Request("speaker", callId: call.Id, video: !call.Speaker));
-			surface.Tile("camera", T("Caméra"), 180f, -195f, call.Video ? green : dark, () => mod.Request("video", callId: call.Id, video: !call.Video));
-			surface.Button(T("Raccrocher"), 0f, -380f, 290f, 80f, () => mod.Request("hangup", callId: call.Id), red);
+			surface.Tile("speaker", T("Haut-parleur"), 0f, -195f, call.Speaker ? green : dark, () => mod.Request("speaker", call: call.Id, enabled: !call.Speaker));
+			surface.Tile("camera", T("Caméra"), 180f, -195f, call.Video ? green : dark, () => mod.Request("video", call: call.Id, enabled: !call.Video));
+			surface.Button(T("Raccrocher"), 0f, -380f, 290f, 80f, () => mod.Request("hangup", call: call.Id), red);
 			if (call.PeerSpeaker) surface.Label(T("Correspondant sur haut-parleur"), 0f, -108f, 530f, 35f, 19f, new Color(0.64f, 0.73f, 0.85f));
 		}
 	}
@@ -1191,14 +1191,14 @@ public sealed class PhoneApp
 				{
 					// Only photos already synchronized with this phone can be used.
 					if (!mod.Access.Gallery.Contains(id)) { mod.LocalStatus(T("Photo en cours de synchronisation. Réessayer dans quelques secondes.")); return; }
-					mod.Request("wallpaper", id: id); Go("appearance");
+					mod.Request("wallpaper", photo: id); Go("appearance");
 				}
 				else if (contactPicker)
 				{
 					// Contact photos also need the photo to be synced; the request names the
 					// contact by the shared number.
 					if (!mod.Access.Gallery.Contains(id)) { mod.LocalStatus(T("Photo en cours de synchronisation. Réessayer dans quelques secondes.")); return; }
-					mod.Request("contactPhoto", number, id: id); Go("contact");
+					mod.Request("contactPhoto", number, photo: id); Go("contact");
 				}
 				else if (attach)
 				{
@@ -1300,7 +1300,7 @@ public sealed class PhoneApp
 		{
 			WindyLiveSummary live = mod.Live.Available[i];
 			// Tapping one's own live just opens it; any other live sends "liveJoin" with its id.
-			surface.Button($"LIVE   @{live.Handle}\n{live.Viewers}{T(" spectateurs   •   ")}{live.Likes} likes", 0f, 140 - i * 125, 530f, 105f, () => { if (mod.Live.Casting && mod.Live.Active?.Id == live.Id) Go("live"); else mod.Request("liveJoin", callId: live.Id); }, Navy);
+			surface.Button($"LIVE   @{live.Handle}\n{live.Viewers}{T(" spectateurs   •   ")}{live.Likes} likes", 0f, 140 - i * 125, 530f, 105f, () => { if (mod.Live.Casting && mod.Live.Active?.Id == live.Id) Go("live"); else mod.Request("liveJoin", call: live.Id); }, Navy);
 		}
 		if (mod.Live.Available.Count == 0) surface.Label(T("Aucun live en cours"), 0f, 65f, 500f, 100f, 30f, Muted);
 	}
@@ -1315,7 +1315,7 @@ public sealed class PhoneApp
 		surface.Picture(mod.Media.Camera.Preview, 0f, 95f, 440f, 330f, false);
 		surface.Button(mod.Media.FrontCamera ? T("Caméra avant") : T("Caméra arrière"), 0f, -140f, 520f, 65f, () => { mod.Media.FrontCamera = !mod.Media.FrontCamera; Refresh(); }, Navy);
 		// The front or back camera choice goes in the video argument.
-		surface.Button(T("Commencer le live"), 0f, -245f, 520f, 75f, () => mod.Request("liveStart", video: mod.Media.FrontCamera), new Color(0.85f, 0.11f, 0.3f));
+		surface.Button(T("Commencer le live"), 0f, -245f, 520f, 75f, () => mod.Request("liveStart", enabled: mod.Media.FrontCamera), new Color(0.85f, 0.11f, 0.3f));
 		surface.Label(T("Tu peux poser le téléphone pendant le live."), 0f, -350f, 510f, 70f, 22f, Muted);
 	}
 	/// <summary>
@@ -1337,16 +1337,16 @@ public sealed class PhoneApp
 		for (int i = 0; i < comments.Length; i++) surface.Label("@" + comments[i].Handle + "   " + Short(comments[i].Text, 75), 0f, -140 - i * 63, 525f, 58f, 21f, Ink, true);
 		if (mod.Live.Casting)
 		{
-			surface.Button(live.Front ? T("Caméra arrière") : T("Caméra avant"), -140f, -355f, 260f, 65f, () => mod.Request("liveCamera", callId: live.Id, video: !live.Front), Blue);
-			surface.Button(T("Terminer"), 140f, -355f, 250f, 65f, () => mod.Request("liveStop", callId: live.Id), new Color(.85f,.11f,.3f));
+			surface.Button(live.Front ? T("Caméra arrière") : T("Caméra avant"), -140f, -355f, 260f, 65f, () => mod.Request("liveCamera", call: live.Id, enabled: !live.Front), Blue);
+			surface.Button(T("Terminer"), 140f, -355f, 250f, 65f, () => mod.Request("liveStop", call: live.Id), new Color(.85f,.11f,.3f));
 		}
 		else
 		{
-			surface.Button(mod.Live.Liked ? T("Aimé") : T("J’aime"), -185f, -355f, 160f, 65f, () => mod.Request("liveLike", callId: live.Id), new Color(.85f,.11f,.3f));
+			surface.Button(mod.Live.Liked ? T("Aimé") : T("J’aime"), -185f, -355f, 160f, 65f, () => mod.Request("liveLike", call: live.Id), new Color(.85f,.11f,.3f));
 			// Comments are typed on the keyboard, which returns to the liveComment page to send
 			// them.
 			surface.Button(T("Commenter"), 0f, -355f, 190f, 65f, () => { liveText = ""; Edit("liveText", "liveComment"); }, Blue);
-			surface.Button(T("Quitter"), 190f, -355f, 150f, 65f, () => mod.Request("liveLeave", callId: live.Id), Navy);
+			surface.Button(T("Quitter"), 190f, -355f, 150f, 65f, () => mod.Request("liveLeave", call: live.Id), Navy);
 		}
 	}
 	/// <summary>
@@ -1357,7 +1357,7 @@ public sealed class PhoneApp
 		surface.Text(liveText, 145f, 240f, 28f);
 		// Sends only while a live is active; the text is cleared and the live page reopened either
 		// way.
-		Row(T("Envoyer le commentaire"), -60f, () => { if (mod.Live.Active != null) mod.Request("liveComment", text: liveText, callId: mod.Live.Active.Id); liveText = ""; Go("live"); });
+		Row(T("Envoyer le commentaire"), -60f, () => { if (mod.Live.Active != null) mod.Request("liveComment", text: liveText, call: mod.Live.Active.Id); liveText = ""; Go("live"); });
 		Row(T("Modifier"), -175f, () => Edit("liveText", "liveComment"));
 	}
 	/// <summary>

@@ -298,4 +298,4 @@ namespace UnityEngine
     public class Canvas : Behaviour { public RenderMode renderMode { get; set; } }
 }
 
-namespace UnityEngine.SceneManagement { }
+namespace UnityEngine.SceneManagement { public static class SceneManager { } }
