@@ -126,7 +126,15 @@ public sealed class PhoneLobby : IDisposable
         button = t.gameObject.GetComponent<UnityEngine.UI.Button>() ?? button;
         var text = t.gameObject.GetComponent<TextMeshProUGUI>();
         if (text != null && button != null && !string.IsNullOrEmpty(text.text)) found.Add((text.text, button));
-        for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), button, found);
+        // A tile is a button without text followed by its caption, so the caption presses that button.
+        UnityEngine.UI.Button tile = null;
+        for (int i = 0; i < t.childCount; i++)
+        {
+            var child = t.GetChild(i);
+            var own = child.gameObject.GetComponent<UnityEngine.UI.Button>();
+            if (own != null) tile = child.gameObject.GetComponentsInChildren<TextMeshProUGUI>().Any() ? null : own;
+            Walk(child, own == null && button == null ? tile : button, found);
+        }
     }
 
     /// <summary>Presses a BoneMenu item of the player's menu by its name.</summary>
