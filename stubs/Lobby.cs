@@ -42,7 +42,7 @@ public static class Lobby
         {
             Seat = seat, Name = name, Rig = rig,
             PlayerID = new PlayerID(platformId, (byte)Members.Count),
-            Head = Part<Transform>("Head", new Vector3(0, 1.7f, 0)),
+            Head = Part<MonoBehaviour>("Head", new Vector3(0, 1.7f, 0)).transform,
             LeftHand = Part<Hand>("LeftHand", new Vector3(-0.25f, 1.2f, 0.3f)),
             RightHand = Part<Hand>("RightHand", new Vector3(0.25f, 1.2f, 0.3f)),
             LeftController = Part<BaseController>("LeftController", Vector3.zero),

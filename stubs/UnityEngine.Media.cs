@@ -71,14 +71,6 @@ namespace UnityEngine
         public void Stop() => playing = false;
         public void PlayOneShot(AudioClip clip, float volumeScale) => oneShot = (clip, volumeScale);
         public bool isPlaying => playing && clip && (loop || Time.realtimeSinceStartup - started < clip.length);
-
-        /// <summary>What the engine's mixer does for a playing streaming clip: asks its reader for the next samples.</summary>
-        public float[] Pull(int count)
-        {
-            var block = new Il2CppStructArray<float>(count);
-            if (isPlaying && clip.reader != null) clip.reader.read(block);
-            return block.ToArray();
-        }
     }
 
     /// <summary>Each player's microphone: a looping one-second clip whose write position follows the clock.</summary>
