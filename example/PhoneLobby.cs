@@ -132,7 +132,7 @@ public sealed class PhoneLobby : IDisposable
         {
             var child = t.GetChild(i);
             var own = child.gameObject.GetComponent<UnityEngine.UI.Button>();
-            if (own != null) tile = child.gameObject.GetComponentsInChildren<TextMeshProUGUI>().Any() ? null : own;
+            if (own != null) tile = child.gameObject.GetComponentsInChildren<TextMeshProUGUI>().Any(x => !string.IsNullOrEmpty(x.text)) ? null : own;
             Walk(child, own == null && button == null ? tile : button, found);
         }
     }

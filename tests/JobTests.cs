@@ -19,5 +19,6 @@ public class JobTests
             lobby.Run(1);
         }
         Assert.Contains("Accueil", lobby.Buttons(guest));
+        Assert.Contains("Contacts", lobby.Buttons(guest));
     }
 }
