@@ -48,4 +48,55 @@ public class JobTests
         Tap(lobby, guest, "Supprimer le contact"); Tap(lobby, guest, "Supprimer");
         Assert.Empty(guest.Mod.View.Contacts);
     }
+
+    [Fact]
+    public void SmsReachesRecipientWhoReadsIt()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Tap(lobby, host, "Messages"); Tap(lobby, host, "Nouveau message");
+        Tap(lobby, host, "Choisir le destinataire"); Type(lobby, host, guest.Number);
+        Tap(lobby, host, "Écrire / modifier"); Type(lobby, host, "salut");
+        Tap(lobby, host, "Envoyer le message");
+        Assert.Equal("Nouveau SMS.", guest.Status);
+        var sms = Assert.Single(guest.Mod.View.Messages);
+        Assert.Equal(("salut", host.Number, false), (sms.Text, sms.From, sms.Read));
+        Tap(lobby, guest, "Messages"); Tap(lobby, guest, "●");
+        Assert.True(Assert.Single(guest.Mod.View.Messages).Read);
+    }
+
+    [Fact]
+    public void LockedPhoneRefusesWrongPinAndOpensWithRightOne()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        guest.Holding = false; lobby.Run(1); guest.Holding = true; lobby.Run(1);
+        Assert.DoesNotContain("Contacts", lobby.Buttons(guest));
+        Pin(lobby, guest, "9999");
+        Assert.Equal("Code incorrect.", guest.Status);
+        Assert.DoesNotContain("Contacts", lobby.Buttons(guest));
+        Pin(lobby, guest, "1234");
+        Assert.Contains("Contacts", lobby.Buttons(guest));
+    }
+
+    [Fact]
+    public void BankTransferMovesMoneyThroughLedgerAndRefusesOverdraft()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        LabRP.Economy.ServerEconomy.Credit(host.Id, 100);
+        long before = LabRP.Economy.ServerEconomy.GetBalance(guest.Id), mine = LabRP.Economy.ServerEconomy.GetBalance(host.Id);
+        Tap(lobby, host, "Banque"); Pin(lobby, host, "5678"); Pin(lobby, host, "5678");
+        Tap(lobby, host, "Faire un virement");
+        Tap(lobby, host, "Choisir un numéro"); Type(lobby, host, guest.Number);
+        Tap(lobby, host, "Saisir un montant"); Type(lobby, host, "40");
+        Tap(lobby, host, "Continuer"); Tap(lobby, host, "Confirmer");
+        Assert.Equal(before + 40, LabRP.Economy.ServerEconomy.GetBalance(guest.Id));
+        Assert.Equal(mine - 40, host.Mod.View.Balance);
+        Tap(lobby, host, "Faire un virement"); Tap(lobby, host, "40 $"); Type(lobby, host, "000000");
+        Tap(lobby, host, "Continuer"); Tap(lobby, host, "Confirmer");
+        Assert.Equal(before + 40, LabRP.Economy.ServerEconomy.GetBalance(guest.Id));
+        Assert.Equal(mine - 40, host.Mod.View.Balance);
+        Assert.NotEmpty(host.Status);
+    }
 }
