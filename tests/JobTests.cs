@@ -9,6 +9,9 @@ public class JobTests
     private static void Type(PhoneLobby lobby, PhonePlayer p, string text) { foreach (char c in text) Tap(lobby, p, c.ToString()); Tap(lobby, p, "Terminé"); }
     private static void Pin(PhoneLobby lobby, PhonePlayer p, string pin) { foreach (char c in pin) Tap(lobby, p, c.ToString()); Tap(lobby, p, "Valider"); lobby.Run(1); }
 
+    /// <summary>What the player's unlocked screen shows, read while that player's frame runs.</summary>
+    private static PhoneView Screen(PhonePlayer p) { PhoneView view = null; p.Seat.Run(() => view = p.Mod.ScreenProfile); return view; }
+
     /// <summary>Host and guest joined, each phone in hand, PIN 1234 set and unlocked, on the home screen.</summary>
     private static (PhoneLobby lobby, PhonePlayer host, PhonePlayer guest) Lobby()
     {
@@ -98,5 +101,27 @@ public class JobTests
         Assert.Equal(before + 40, LabRP.Economy.ServerEconomy.GetBalance(guest.Id));
         Assert.Equal(mine - 40, host.Mod.View.Balance);
         Assert.NotEmpty(host.Status);
+    }
+
+    [Fact]
+    public void CallRingsIsAnsweredTogglesSpeakerAndVideoHangsUpAndIsRejected()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        void Dial() { Tap(lobby, host, "Téléphone"); foreach (char c in guest.Number) Tap(lobby, host, c.ToString()); Tap(lobby, host, "Appeler"); }
+        Dial();
+        Assert.Equal(("Ringing", true), (guest.Mod.View.Call.State, guest.Mod.View.Call.Incoming));
+        Tap(lobby, guest, "Répondre");
+        Assert.Equal("Active", host.Mod.View.Call.State);
+        Tap(lobby, host, "Haut-parleur"); Tap(lobby, host, "Caméra");
+        Assert.True(host.Mod.View.Call.Speaker && guest.Mod.View.Call.PeerSpeaker && host.Mod.View.Call.Video && guest.Mod.View.Call.PeerVideo);
+        lobby.Run(2);
+        Tap(lobby, host, "Raccrocher");
+        Assert.Equal(("Idle", "Idle"), (host.Mod.View.Call.State, guest.Mod.View.Call.State));
+        Assert.Equal("completed", Assert.Single(Screen(guest).Calls).Outcome);
+        Tap(lobby, host, "Accueil"); Dial();
+        Tap(lobby, guest, "Refuser");
+        Assert.Equal("Idle", host.Mod.View.Call.State);
+        Assert.Equal(new[] { "declined", "completed" }, Screen(host).Calls.Select(c => c.Outcome));
     }
 }
