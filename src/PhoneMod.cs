@@ -1619,14 +1619,15 @@ public sealed class PhoneMod : MelonMod
     }
     /// <summary>
     /// Host-only screen adjustment. Changes are saved and pushed to all players; if validation or
-    /// saving throws, the configuration is restored from its JSON copy taken beforehand.
+    /// saving throws, the configuration is restored from its JSON copy taken beforehand and
+    /// republished, since the host's own view holds the changed object.
     /// </summary>
     private void Configure(Action<ScreenSettings> change)
     {
         if (!NetworkInfo.HasServer || !NetworkInfo.IsHost || service == null) { Notice("Réglages réservés à l'hôte."); return; }
         string previous = JsonSerializer.Serialize(configuration);
         try { change(configuration.Screen); SaveConfig(); foreach (ulong id in online) Publish(id); }
-        catch (Exception ex) { configuration = JsonSerializer.Deserialize<PhoneConfiguration>(previous); Notice(ex.Message); }
+        catch (Exception ex) { configuration = JsonSerializer.Deserialize<PhoneConfiguration>(previous); foreach (ulong id in online) Publish(id); Notice(ex.Message); }
     }
     /// <summary>
     /// Shows the admin page link only while hosting, and leaves the page if it is open when hosting

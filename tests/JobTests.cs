@@ -124,4 +124,20 @@ public class JobTests
         Assert.Equal("Idle", host.Mod.View.Call.State);
         Assert.Equal(new[] { "declined", "completed" }, Screen(host).Calls.Select(c => c.Outcome));
     }
+
+    [Fact]
+    public void AdminMenuChangesScreenForEveryoneSavesAndRefusesOutOfBounds()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Assert.False(lobby.Menu(guest, "Taille +10 %"));
+        Assert.True(lobby.Menu(host, "Taille +10 %")); lobby.Run(0.5f);
+        Assert.Equal(1.1f, guest.Mod.View.Configuration.Screen.SizeMultiplier, 3);
+        string file = Path.Combine(host.UserData, "BravoLia", "Telephone", "configuration.json");
+        Assert.Equal(1.1, System.Text.Json.JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("Screen").GetProperty("SizeMultiplier").GetDouble(), 3);
+        for (int i = 0; i < 51; i++) { lobby.Menu(host, "X +1 cm"); lobby.Frame(); }
+        lobby.Run(0.5f);
+        Assert.Equal("Réglage de l'écran hors limites.", host.Status);
+        Assert.All(new[] { host, guest }, p => Assert.InRange(p.Mod.View.Configuration.Screen.X, 0.49f, 0.5f));
+    }
 }
