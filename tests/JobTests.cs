@@ -140,4 +140,19 @@ public class JobTests
         Assert.Equal("Réglage de l'écran hors limites.", host.Status);
         Assert.All(new[] { host, guest }, p => Assert.InRange(p.Mod.View.Configuration.Screen.X, 0.49f, 0.5f));
     }
+
+    [Fact]
+    public void HostRefusesTooFastAndStaleSessionCommands()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        guest.Seat.Run(() => { guest.Mod.Request("contact", host.Number, "a"); guest.Mod.Request("contact", host.Number, "b"); });
+        lobby.Run(0.5f);
+        Assert.Equal("Action trop rapide, réessayer.", guest.Status);
+        Assert.Equal("a", Assert.Single(guest.Mod.View.Contacts).Name);
+        guest.Seat.Run(() => { guest.Mod.View.Session = "ancienne"; guest.Mod.Request("contact", host.Number, "c"); });
+        lobby.Run(0.5f);
+        Assert.Equal("Session actualisée, réessayer.", guest.Status);
+        Assert.Equal("a", Assert.Single(guest.Mod.View.Contacts).Name);
+    }
 }

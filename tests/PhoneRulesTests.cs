@@ -11,4 +11,46 @@ public class PhoneRulesTests
         Assert.Equal("0612345678", PhoneService.Normalize("06 12-34.56 78"));
         Assert.Throws<InvalidOperationException>(() => PhoneService.Normalize("0612"));
     }
+
+    [Fact]
+    public void PinIsFourDigitsAndVerifiesOnlyAgainstItsOwnHash()
+    {
+        Assert.True(PhonePin.Valid("0123"));
+        Assert.All(new[] { "123", "12345", "12a4", null }, p => Assert.False(PhonePin.Valid(p)));
+        string salt = PhonePin.Salt(), hash = PhonePin.Hash("0123", salt);
+        Assert.True(PhonePin.Verify("0123", salt, hash));
+        Assert.False(PhonePin.Verify("0124", salt, hash));
+        Assert.False(PhonePin.Verify("0123", "pas du base64", hash));
+        Assert.Throws<InvalidOperationException>(() => PhonePin.Hash("12", salt));
+    }
+
+    [Fact]
+    public void FiveWrongPinsBlockThirtySecondsThenTheRightOneUnlocks()
+    {
+        var access = new PhoneAccess();
+        Assert.Throws<InvalidOperationException>(() => access.Unlock(1, 1, 7, "1234", false, p => true, 0));
+        for (int i = 0; i < 5; i++) Assert.Equal("Code incorrect.", Assert.Throws<InvalidOperationException>(() => access.Unlock(1, 1, 7, "0000", true, p => p == "1234", 10)).Message);
+        Assert.Contains("Trop de tentatives", Assert.Throws<InvalidOperationException>(() => access.Unlock(1, 1, 7, "1234", true, p => p == "1234", 39)).Message);
+        string token = access.Unlock(1, 1, 7, "1234", true, p => p == "1234", 41);
+        Assert.Equal(token, access.Get(1)?.Token);
+        // A second actor unlocking the same device takes it over.
+        access.Unlock(2, 1, 7, "1234", true, p => true, 42);
+        Assert.Null(access.Get(1));
+    }
+
+    [Fact]
+    public void BankAmountsAreWholePositiveDigitStrings()
+    {
+        Assert.True(PhoneBankRules.Amount("0005", out long five)); Assert.Equal(5, five);
+        Assert.All(new[] { "0", "-5", " 5", "5,0", "", "1234567890123", null }, a => Assert.False(PhoneBankRules.Amount(a, out _)));
+    }
+
+    [Fact]
+    public void DialHashMasksTheCallAndLongInputIsRefused()
+    {
+        Assert.Equal("0612345678", PhoneDial.Parse(" #06 12 34 56 78", out bool masked)); Assert.True(masked);
+        PhoneDial.Parse("0612345678", out masked); Assert.False(masked);
+        Assert.Throws<InvalidOperationException>(() => PhoneDial.Parse(new string(' ', 32) + "0612345678", out _));
+        Assert.Equal("# 06 12 34 56 78", PhoneDial.Display("#0612345678"));
+    }
 }
