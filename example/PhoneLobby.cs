@@ -126,7 +126,9 @@ public sealed class PhoneLobby : IDisposable
         button = t.gameObject.GetComponent<UnityEngine.UI.Button>() ?? button;
         var text = t.gameObject.GetComponent<TextMeshProUGUI>();
         if (text != null && button != null && !string.IsNullOrEmpty(text.text)) found.Add((text.text, button));
-        // A tile is a button without text followed by its caption, so the caption presses that button.
+        // A drawn photo has no caption: it is pressed by the label "[photo]".
+        if (button != null && t.gameObject.GetComponent<UnityEngine.UI.RawImage>()?.texture != null) found.Add(("[photo]", button));
+        // A tile is a button without text followed by its caption or picture, so either presses that button.
         UnityEngine.UI.Button tile = null;
         for (int i = 0; i < t.childCount; i++)
         {

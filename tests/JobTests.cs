@@ -1,3 +1,4 @@
+using System.Linq;
 using BravoLia.Telephone.Example;
 using Xunit;
 
@@ -154,5 +155,35 @@ public class JobTests
         lobby.Run(0.5f);
         Assert.Equal("Session actualisée, réessayer.", guest.Status);
         Assert.Equal("a", Assert.Single(guest.Mod.View.Contacts).Name);
+    }
+
+    /// <summary>Opens the camera from the home screen and presses B on the holding hand for one frame.</summary>
+    private static string TakePhoto(PhoneLobby lobby, PhonePlayer p)
+    {
+        Tap(lobby, p, "Photo"); lobby.Run(1);
+        p.Member.RightController.bButtonDown = true; lobby.Frame(); p.Member.RightController.bButtonDown = false;
+        string id = null;
+        Assert.True(lobby.Until(() => { p.Seat.Run(() => id = p.Mod.Access.Gallery.FirstOrDefault()); return id != null; }));
+        Tap(lobby, p, "Accueil");
+        return id;
+    }
+
+    [Fact]
+    public void PhotoIsTakenUploadedSetAsWallpaperAndDeleted()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        string id = TakePhoto(lobby, guest);
+        host.Seat.Run(() => Assert.True(host.Mod.Media.Owns(guest.Id, id)));
+        Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "Apparence"); Tap(lobby, guest, "Choisir dans la Galerie"); Tap(lobby, guest, "[photo]");
+        lobby.Run(1);
+        guest.Holding = false; lobby.Run(1); guest.Holding = true; lobby.Run(1);
+        Assert.Contains("Valider", lobby.Buttons(guest));
+        guest.Seat.Run(() => { Assert.Equal(id, guest.Mod.VisibleWallpaper); Assert.NotNull(guest.Mod.Media.PictureFor(id)); });
+        Pin(lobby, guest, "1234");
+        Tap(lobby, guest, "Galerie"); Tap(lobby, guest, "[photo]"); Tap(lobby, guest, "Supprimer de Galerie"); Tap(lobby, guest, "Confirmer la suppression");
+        lobby.Run(1);
+        guest.Seat.Run(() => { Assert.Empty(guest.Mod.Gallery); Assert.Empty(guest.Mod.Access.Gallery); });
+        Assert.DoesNotContain("[photo]", lobby.Buttons(guest));
     }
 }
