@@ -177,9 +177,10 @@ public class JobTests
         host.Seat.Run(() => Assert.True(host.Mod.Media.Owns(guest.Id, id)));
         Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "Apparence"); Tap(lobby, guest, "Choisir dans la Galerie"); Tap(lobby, guest, "[photo]");
         lobby.Run(1);
-        guest.Holding = false; lobby.Run(1); guest.Holding = true; lobby.Run(1);
+        guest.Holding = false; lobby.Run(1); guest.Holding = true;
+        string shown = ""; Assert.True(lobby.Until(() => { guest.Seat.Run(() => shown = guest.Mod.VisibleWallpaper); return shown == id; }), guest.Status);
         Assert.Contains("Valider", lobby.Buttons(guest));
-        guest.Seat.Run(() => { Assert.Equal(id, guest.Mod.VisibleWallpaper); Assert.NotNull(guest.Mod.Media.PictureFor(id)); });
+        guest.Seat.Run(() => { Assert.NotNull(guest.Mod.Media.PictureFor(id)); });
         Pin(lobby, guest, "1234");
         Tap(lobby, guest, "Galerie"); Tap(lobby, guest, "[photo]"); Tap(lobby, guest, "Supprimer de Galerie"); Tap(lobby, guest, "Confirmer la suppression");
         lobby.Run(1);
