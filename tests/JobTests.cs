@@ -187,4 +187,25 @@ public class JobTests
         guest.Seat.Run(() => { Assert.Empty(guest.Mod.Gallery); Assert.Empty(guest.Mod.Access.Gallery); });
         Assert.DoesNotContain("[photo]", lobby.Buttons(guest));
     }
+
+    [Fact]
+    public void PhotoIsSentBySmsFetchedByRecipientAndSetAsContactPhoto()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        string id = TakePhoto(lobby, host);
+        Tap(lobby, host, "Messages"); Tap(lobby, host, "Nouveau message");
+        Tap(lobby, host, "Choisir le destinataire"); Type(lobby, host, guest.Number);
+        Tap(lobby, host, "Joindre une photo"); Tap(lobby, host, "[photo]"); Tap(lobby, host, "Envoyer le message");
+        Assert.True(lobby.Until(() => guest.Mod.View.Messages.Count == 1), host.Status);
+        string sent = Assert.Single(guest.Mod.View.Messages).Photo;
+        Tap(lobby, guest, "Messages"); Tap(lobby, guest, "●");
+        Assert.True(lobby.Until(() => lobby.Buttons(guest).Contains("[photo]")), guest.Status);
+        guest.Seat.Run(() => Assert.NotNull(guest.Mod.Media.PictureFor(sent)));
+        Tap(lobby, host, "Accueil"); Tap(lobby, host, "Contacts"); Tap(lobby, host, "+ Ajouter");
+        Tap(lobby, host, "Saisir le nom"); Type(lobby, host, "ami");
+        Tap(lobby, host, "Saisir le numéro"); Type(lobby, host, guest.Number); Tap(lobby, host, "Enregistrer");
+        Tap(lobby, host, "Ajouter une photo"); Tap(lobby, host, "[photo]");
+        Assert.Equal(id, Assert.Single(host.Mod.View.Contacts).Photo);
+    }
 }
