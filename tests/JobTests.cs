@@ -208,4 +208,20 @@ public class JobTests
         Tap(lobby, host, "Ajouter une photo"); Tap(lobby, host, "[photo]");
         Assert.Equal(id, Assert.Single(host.Mod.View.Contacts).Photo);
     }
+
+    [Fact]
+    public void VoiceNoteIsRecordedSentFetchedAndPlayed()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Tap(lobby, guest, "Messages"); Tap(lobby, guest, "Nouveau message");
+        Tap(lobby, guest, "Choisir le destinataire"); Type(lobby, guest, host.Number);
+        guest.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        Tap(lobby, guest, "Vocal"); Tap(lobby, guest, "Enregistrer"); lobby.Run(2); Tap(lobby, guest, "Arrêter"); Tap(lobby, guest, "Envoyer");
+        Assert.True(lobby.Until(() => host.Mod.View.Messages.Count == 1), guest.Status);
+        var note = Assert.Single(host.Mod.View.Messages);
+        Assert.InRange(note.VoiceSeconds, 2, 3);
+        Tap(lobby, host, "Messages"); Tap(lobby, host, "●"); Tap(lobby, host, "Écouter");
+        Assert.True(lobby.Until(() => host.Mod.Notes.PlayingId == note.Voice), host.Status);
+    }
 }
