@@ -224,4 +224,28 @@ public class JobTests
         Tap(lobby, host, "Messages"); Tap(lobby, host, "●"); Tap(lobby, host, "Écouter");
         Assert.True(lobby.Until(() => host.Mod.Notes.PlayingId == note.Voice), host.Status);
     }
+
+    private static void JoinWindy(PhoneLobby lobby, PhonePlayer p, string handle)
+    {
+        Tap(lobby, p, "Windy"); Tap(lobby, p, "Choisir un pseudo"); Type(lobby, p, handle); Tap(lobby, p, "Créer mon compte");
+        Assert.Equal(handle, p.Mod.Windy.Handle);
+    }
+
+    [Fact]
+    public void WindyPostsTextAndPhotoThatOthersPageThroughAndThatPersist()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        string id = TakePhoto(lobby, guest);
+        JoinWindy(lobby, guest, "invite");
+        Tap(lobby, guest, "Publier"); Tap(lobby, guest, "Écrire le texte"); Type(lobby, guest, "bonjour"); Tap(lobby, guest, "Publier");
+        lobby.Run(3);
+        Tap(lobby, guest, "Publier"); Tap(lobby, guest, "Joindre une photo"); Tap(lobby, guest, "[photo]"); Tap(lobby, guest, "Publier");
+        Assert.True(lobby.Until(() => guest.Mod.Windy.Total == 2), guest.Status);
+        JoinWindy(lobby, host, "hote");
+        Assert.True(lobby.Until(() => lobby.Buttons(host).Contains("[photo]")), host.Status);
+        Tap(lobby, host, "Plus ancien"); lobby.Run(0.5f);
+        Assert.Equal(("invite", "bonjour", 1), (host.Mod.Windy.Posts[0].Handle, host.Mod.Windy.Posts[0].Text, host.Mod.Windy.Offset));
+        Assert.Contains("bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(host.UserData, "BravoLia", "Telephone", "windy.json")));
+    }
 }
