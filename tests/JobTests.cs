@@ -11,7 +11,10 @@ public class JobTests
     private static void Pin(PhoneLobby lobby, PhonePlayer p, string pin) { foreach (char c in pin) Tap(lobby, p, c.ToString()); Tap(lobby, p, "Valider"); lobby.Run(1); }
 
     /// <summary>What the player's unlocked screen shows, read while that player's frame runs.</summary>
-    private static PhoneView Screen(PhonePlayer p) { PhoneView view = null; p.Seat.Run(() => view = p.Mod.ScreenProfile); return view; }
+    private static PhoneView Screen(PhonePlayer p) => As(p, () => p.Mod.ScreenProfile);
+
+    /// <summary>A value read while the player's frame runs, for state that depends on that player's statics.</summary>
+    private static T As<T>(PhonePlayer p, System.Func<T> read) { T value = default; p.Seat.Run(() => value = read()); return value; }
 
     /// <summary>Host and guest joined, each phone in hand, PIN 1234 set and unlocked, on the home screen.</summary>
     private static (PhoneLobby lobby, PhonePlayer host, PhonePlayer guest) Lobby()
@@ -247,5 +250,37 @@ public class JobTests
         Tap(lobby, host, "Plus ancien"); lobby.Run(0.5f);
         Assert.Equal(("invite", "bonjour", 1), (host.Mod.Windy.Posts[0].Handle, host.Mod.Windy.Posts[0].Text, host.Mod.Windy.Offset));
         Assert.Contains("bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(host.UserData, "BravoLia", "Telephone", "windy.json")));
+    }
+
+    /// <summary>The player's audio source held in a private field of its PhoneVoice, null when nothing plays there.</summary>
+    private static object VoiceSource(PhonePlayer p, string field)
+    {
+        object voice = typeof(PhoneMod).GetField("voice", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(p.Mod);
+        return typeof(PhoneVoice).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(voice);
+    }
+
+    [Fact]
+    public void WindyLiveIsWatchedLikedCommentedLeftAndStopped()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        guest.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        JoinWindy(lobby, guest, "invite");
+        Tap(lobby, guest, "Lives"); Tap(lobby, guest, "Passer en live"); Tap(lobby, guest, "Commencer le live");
+        Assert.True(lobby.Until(() => As(guest, () => guest.Mod.IsCasting)), guest.Status);
+        JoinWindy(lobby, host, "hote");
+        Assert.True(lobby.Until(() => lobby.Buttons(host).Contains("Lives • 1")), host.Status);
+        Tap(lobby, host, "Lives • 1"); Tap(lobby, host, "LIVE   @invite");
+        Assert.True(lobby.Until(() => host.Mod.Media.RemoteLive != null && VoiceSource(host, "liveSource") != null), host.Status);
+        Tap(lobby, host, "J’aime"); Tap(lobby, host, "Commenter"); Type(lobby, host, "top"); Tap(lobby, host, "Envoyer le commentaire");
+        Assert.True(lobby.Until(() => guest.Mod.Live.Active.Likes == 1 && guest.Mod.Live.Comments.Any(c => c.Handle == "hote" && c.Text == "top")), guest.Status);
+        bool front = guest.Mod.Live.Active.Front;
+        Tap(lobby, guest, front ? "Caméra arrière" : "Caméra avant");
+        Assert.True(lobby.Until(() => guest.Mod.Live.Active.Front != front));
+        Assert.Equal(1, guest.Mod.Live.Active.Viewers);
+        Tap(lobby, host, "Quitter");
+        Assert.True(lobby.Until(() => guest.Mod.Live.Active.Viewers == 0 && host.Mod.Live.Active == null));
+        Tap(lobby, guest, "Terminer");
+        Assert.True(lobby.Until(() => !As(guest, () => guest.Mod.IsCasting) && guest.Mod.Live.Active == null));
     }
 }
