@@ -107,13 +107,23 @@ public class JobTests
         Assert.NotEmpty(host.Status);
     }
 
+    private static void Dial(PhoneLobby lobby, PhonePlayer from, PhonePlayer to) { Tap(lobby, from, "Téléphone"); foreach (char c in to.Number) Tap(lobby, from, c.ToString()); Tap(lobby, from, "Appeler"); }
+
+    [Fact]
+    public void VideoCallFramesReachTheOtherSide()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Dial(lobby, guest, host); Tap(lobby, host, "Répondre"); Tap(lobby, guest, "Caméra");
+        Assert.True(lobby.Until(() => As(host, () => host.Mod.Media.RemoteVideo) != null), host.Status);
+    }
+
     [Fact]
     public void CallRingsIsAnsweredTogglesSpeakerAndVideoHangsUpAndIsRejected()
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
-        void Dial() { Tap(lobby, host, "Téléphone"); foreach (char c in guest.Number) Tap(lobby, host, c.ToString()); Tap(lobby, host, "Appeler"); }
-        Dial();
+        Dial(lobby, host, guest);
         Assert.Equal(("Ringing", true), (guest.Mod.View.Call.State, guest.Mod.View.Call.Incoming));
         Tap(lobby, guest, "Répondre");
         Assert.Equal("Active", host.Mod.View.Call.State);
@@ -123,7 +133,7 @@ public class JobTests
         Tap(lobby, host, "Raccrocher");
         Assert.Equal(("Idle", "Idle"), (host.Mod.View.Call.State, guest.Mod.View.Call.State));
         Assert.Equal("completed", Assert.Single(Screen(guest).Calls).Outcome);
-        Tap(lobby, host, "Accueil"); Dial();
+        Tap(lobby, host, "Accueil"); Dial(lobby, host, guest);
         Tap(lobby, guest, "Refuser");
         Assert.Equal("Idle", host.Mod.View.Call.State);
         Assert.Equal(new[] { "declined", "completed" }, Screen(host).Calls.Select(c => c.Outcome));
