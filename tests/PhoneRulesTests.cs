@@ -53,4 +53,48 @@ public class PhoneRulesTests
         Assert.Throws<InvalidOperationException>(() => PhoneDial.Parse(new string(' ', 32) + "0612345678", out _));
         Assert.Equal("# 06 12 34 56 78", PhoneDial.Display("#0612345678"));
     }
+
+    [Fact]
+    public void ChunksAreReassembledInAnyOrderOnceEachAndBadOnesRefused()
+    {
+        string id = Guid.NewGuid().ToString("N");
+        byte[] bytes = Enumerable.Range(0, 30000).Select(i => (byte)i).ToArray();
+        var chunks = PhoneMediaRules.Split("s", id, "upload", bytes);
+        Assert.Equal(3, chunks.Length);
+        var assembler = new PhoneMediaAssembler();
+        Assert.Null(assembler.Add(1, chunks[2], 0));
+        Assert.Null(assembler.Add(1, chunks[2], 0));
+        Assert.Null(assembler.Add(1, chunks[0], 0));
+        Assert.Equal(bytes, assembler.Add(1, chunks[1], 0));
+        Assert.Null(assembler.Add(1, chunks[0], 20));
+        assembler.Expire(40);
+        Assert.Null(assembler.Add(1, chunks[1], 40));
+        Assert.Null(assembler.Add(1, chunks[2], 40));
+        chunks[0].Count = 4;
+        Assert.Throws<InvalidOperationException>(() => assembler.Add(1, chunks[0], 40));
+        Assert.Throws<InvalidOperationException>(() => PhoneMediaRules.Split("s", id, "video", bytes));
+        Assert.Throws<InvalidOperationException>(() => PhoneMediaRules.Split("s", "pas-un-id", "upload", bytes));
+        var many = new PhoneMediaAssembler();
+        for (int i = 0; i < PhoneMediaAssembler.MaxPending; i++) many.Add(2, PhoneMediaRules.Split("s", Guid.NewGuid().ToString("N"), "upload", bytes)[0], 0);
+        Assert.Throws<InvalidOperationException>(() => many.Add(2, chunks[0], 0));
+    }
+
+    [Fact]
+    public void JpegCheckReadsTheFrameSizeBetweenStartAndEnd()
+    {
+        byte[] Jpeg(byte sof, params byte[] before) => new byte[] { 0xFF, 0xD8 }.Concat(before)
+            .Concat(new byte[] { 0xFF, sof, 0, 11, 8, 0x01, 0xE0, 0x02, 0x80, 1, 1, 0x11, 0 }).Concat(new byte[] { 0xFF, 0xD9 }).ToArray();
+        Assert.True(PhoneMediaRules.Jpeg(Jpeg(0xC0), 640, 480));
+        Assert.True(PhoneMediaRules.Jpeg(Jpeg(0xC2, 0xFF, 0xC4, 0, 2), 640, 480));
+        Assert.False(PhoneMediaRules.Jpeg(Jpeg(0xC0), 480, 640));
+        Assert.False(PhoneMediaRules.Jpeg(Jpeg(0xC0, 0xFF, 0xDA, 0, 2), 640, 480));
+        Assert.False(PhoneMediaRules.Jpeg(Jpeg(0xC0)[..^1], 640, 480));
+    }
+
+    [Fact]
+    public void WindyHandleIsLoweredAndKeepsOnlyAllowedCharacters()
+    {
+        Assert.Equal("invite_1.b", PhoneWindy.Handle(" @Invite_1.b "));
+        Assert.All(new[] { "ab", "é_abc", "un pseudo", new string('a', 21) }, h => Assert.Throws<InvalidOperationException>(() => PhoneWindy.Handle(h)));
+    }
 }
