@@ -279,7 +279,9 @@ namespace UnityEngine
     // Physics and meshes: plain values that the phone's body carries.
     public class Rigidbody : Component
     {
-        public bool useGravity { get; set; } = true;
+        // Each player's game holds its own copy of a synced body, so the gravity flag is kept per seat.
+        private readonly Dictionary<Stubs.Seat, bool> gravity = new();
+        public bool useGravity { get => !gravity.TryGetValue(Stubs.Seat.Current, out bool on) || on; set => gravity[Stubs.Seat.Current] = value; }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
     }

@@ -293,4 +293,44 @@ public class JobTests
         Tap(lobby, guest, "Terminer");
         Assert.True(lobby.Until(() => !As(guest, () => guest.Mod.IsCasting) && guest.Mod.Live.Active == null));
     }
+
+    [Fact]
+    public void PlayerMenuSyncsAnswersTogglesHangsUpRejectsAndLogsDiagnostics()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        long revision = guest.Mod.View.Revision;
+        Assert.True(lobby.Menu(guest, "Synchroniser")); lobby.Run(0.5f);
+        Assert.True(guest.Mod.View.Revision > revision);
+        Dial(lobby, host, guest);
+        lobby.Menu(guest, "Accepter l'appel"); lobby.Run(0.5f);
+        Assert.Equal("Active", host.Mod.View.Call.State);
+        lobby.Menu(guest, "Activer / couper ma caméra"); lobby.Menu(guest, "Activer / couper mon micro d'appel"); lobby.Run(0.5f);
+        Assert.True(guest.Mod.View.Call.Video && guest.Mod.CallMicMuted);
+        var log = new System.IO.StringWriter(); var console = System.Console.Out; System.Console.SetOut(log);
+        try { lobby.Menu(guest, "Diagnostic audio"); lobby.Menu(guest, "Diagnostic écran"); } finally { System.Console.SetOut(console); }
+        Assert.Contains("appel=Active", log.ToString()); Assert.Contains("Session=" + guest.Mod.View.Session, log.ToString());
+        lobby.Menu(guest, "Raccrocher / annuler"); lobby.Run(0.5f);
+        Assert.Equal("Idle", host.Mod.View.Call.State);
+        Tap(lobby, host, "Accueil"); Dial(lobby, host, guest);
+        lobby.Menu(guest, "Refuser l'appel"); lobby.Run(0.5f);
+        Assert.Equal("declined", Screen(host).Calls.First().Outcome);
+    }
+
+    [Fact]
+    public void RecalledPhoneIsParkedBeforeThePlayerAndFallsOnlyOnceCarried()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Assert.True(lobby.Menu(guest, "Rappeler mon téléphone devant moi")); lobby.Run(0.5f);
+        Assert.Equal("Relâcher le téléphone avant de le rappeler.", guest.Status);
+        guest.Holding = false; lobby.Run(2);
+        var phone = lobby.Phone(guest); phone.transform.position = new UnityEngine.Vector3(50, 0, 50);
+        lobby.Menu(guest, "Rappeler mon téléphone devant moi"); lobby.Run(1);
+        Assert.True((phone.transform.position - guest.Member.Head.position).magnitude < 1);
+        var body = phone.GetComponent<UnityEngine.Rigidbody>();
+        Assert.False(As(guest, () => body.useGravity));
+        guest.Holding = true; lobby.Run(1);
+        Assert.True(As(guest, () => body.useGravity));
+    }
 }
