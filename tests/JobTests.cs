@@ -333,4 +333,16 @@ public class JobTests
         guest.Holding = true; lobby.Run(1);
         Assert.True(As(guest, () => body.useGravity));
     }
+
+    [Fact]
+    public void AirDropSharesNumberWithNearbyPlayerWhoSavesIt()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Tap(lobby, guest, "AirDrop"); Tap(lobby, guest, "Hote");
+        Assert.True(lobby.Until(() => host.Mod.SharedNumbers.Any(n => n.Number == guest.Number)), guest.Status);
+        Tap(lobby, host, "AirDrop"); Tap(lobby, host, PhoneService.Display(guest.Number));
+        Tap(lobby, host, "Enregistrer");
+        Assert.Equal("Invite", Assert.Single(host.Mod.View.Contacts, c => c.Number == guest.Number).Name);
+    }
 }
