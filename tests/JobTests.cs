@@ -345,4 +345,17 @@ public class JobTests
         Tap(lobby, host, "Enregistrer");
         Assert.Equal("Invite", Assert.Single(host.Mod.View.Contacts, c => c.Number == guest.Number).Name);
     }
+
+    [Fact]
+    public void PreferencesAreChangedOnTheScreenSavedAndSwitchTheLanguage()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "Appels : Classique"); Tap(lobby, guest, "Cristal");
+        Tap(lobby, guest, "Accueil"); Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "− 10 %"); Tap(lobby, guest, "Langue"); Tap(lobby, guest, "English");
+        Tap(lobby, guest, "Back"); Assert.Contains("Calls: Crystal", lobby.Buttons(guest));
+        Tap(lobby, guest, "Home"); Assert.Contains("Settings", lobby.Buttons(guest));
+        var saved = System.Text.Json.JsonSerializer.Deserialize<PhonePreferences>(System.IO.File.ReadAllText(System.IO.Path.Combine(guest.UserData, "BravoLia", "Telephone", "preferences.json")));
+        Assert.Equal(("en", 1, 0.9f), (saved.Language, saved.CallTone, saved.RingVolume));
+    }
 }
