@@ -97,4 +97,17 @@ public class PhoneRulesTests
         Assert.Equal("invite_1.b", PhoneWindy.Handle(" @Invite_1.b "));
         Assert.All(new[] { "ab", "é_abc", "un pseudo", new string('a', 21) }, h => Assert.Throws<InvalidOperationException>(() => PhoneWindy.Handle(h)));
     }
+
+    [Fact]
+    public void EnglishTranslatesTableEntriesStatusesWithNumbersAndDatesFrenchStays()
+    {
+        Assert.Equal("Back", PhoneLanguage.Text("en", "Retour"));
+        Assert.Equal("retour", PhoneLanguage.Text("en", "retour"));
+        Assert.Equal("Retour", PhoneLanguage.Text("fr", "Retour"));
+        Assert.Equal("Transfer received: 50 $ from 06 12", PhoneLanguage.Status("en", "Virement reçu : 50 $ de 06 12"));
+        Assert.Equal("Virement effectué : 1 000 $.", PhoneLanguage.Status("en", "Virement effectué : 1 000 $."));
+        var friday = new DateTime(2026, 8, 7);
+        Assert.Equal(("Friday 7 August", "vendredi 7 août"), (PhoneLanguage.Date("en", friday), PhoneLanguage.Date("fr", friday)));
+        Assert.False(PhoneLanguage.Valid("de"));
+    }
 }
