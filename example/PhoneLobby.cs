@@ -65,6 +65,24 @@ public sealed class PhoneLobby : IDisposable
         return player;
     }
 
+    /// <summary>
+    /// The game's voice chat: one frame of the player's voice, in A-law bytes then Deflate, sent to
+    /// every other player's speaker.
+    /// </summary>
+    public void Speak(PhonePlayer p, short[] pcm)
+    {
+        short[] levels = Enumerable.Range(0, 256).Select(b => LabFusion.Voice.VoiceConverter.Decode(Deflate(new[] { (byte)b }))[0]).ToArray();
+        byte[] alaw = pcm.Select(s => (byte)Enumerable.Range(0, 256).MinBy(b => Math.Abs(levels[b] - s))).ToArray();
+        p.Seat.Run(() => LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(Deflate(alaw)));
+    }
+
+    private static byte[] Deflate(byte[] bytes)
+    {
+        using var packed = new MemoryStream();
+        using (var deflate = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionMode.Compress)) deflate.Write(bytes);
+        return packed.ToArray();
+    }
+
     /// <summary>One frame of every player, with the clock advanced by seconds first.</summary>
     public void Frame(float seconds = 0.05f)
     {

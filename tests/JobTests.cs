@@ -358,4 +358,26 @@ public class JobTests
         var saved = System.Text.Json.JsonSerializer.Deserialize<PhonePreferences>(System.IO.File.ReadAllText(System.IO.Path.Combine(guest.UserData, "BravoLia", "Telephone", "preferences.json")));
         Assert.Equal(("en", 1, 0.9f), (saved.Language, saved.CallTone, saved.RingVolume));
     }
+
+    [Fact]
+    public void CallVoiceReachesEarpieceStaysOffVoiceChatAndSpeakerReachesBystanderWithinTwoMetres()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        var passer = lobby.Join("Passant"); lobby.Run(2);
+        passer.Member.Rig.transform.position = new UnityEngine.Vector3(3, 0, 0);
+        short[] hello = Enumerable.Range(0, 480).Select(i => (short)(8000 * System.Math.Sin(i / 10.0))).ToArray();
+        LabFusion.Voice.Unity.UnityVoiceSpeaker Heard(PhonePlayer listener, PhonePlayer speaker) => As(listener, () => (LabFusion.Voice.Unity.UnityVoiceSpeaker)LabFusion.Voice.VoiceInfo.VoiceManager.GetSpeaker(speaker.Member.PlayerID));
+        int Nodes() => ((System.Collections.IDictionary)VoiceSource(passer, "broadcasts")).Count;
+        lobby.Speak(guest, hello); lobby.Run(0.2f);
+        Assert.NotEmpty(Heard(host, guest).Played);
+        host.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        Dial(lobby, host, guest); Tap(lobby, guest, "Répondre"); Tap(lobby, guest, "Haut-parleur");
+        Heard(host, guest).Played = [];
+        lobby.Speak(guest, hello); lobby.Run(0.2f);
+        Assert.Empty(Heard(host, guest).Played);
+        Assert.True(lobby.Until(() => VoiceSource(guest, "earpiece") != null && Nodes() > 0));
+        passer.Member.Rig.transform.position = new UnityEngine.Vector3(10, 0, 0); lobby.Run(3);
+        Assert.Equal(0, Nodes());
+    }
 }
