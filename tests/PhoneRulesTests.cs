@@ -110,4 +110,18 @@ public class PhoneRulesTests
         Assert.Equal(("Friday 7 August", "vendredi 7 août"), (PhoneLanguage.Date("en", friday), PhoneLanguage.Date("fr", friday)));
         Assert.False(PhoneLanguage.Valid("de"));
     }
+
+    [Fact]
+    public void AmbientMixAddsAllowedNearbyVoicesAndSoftLimitsPeaks()
+    {
+        var buffer = new PhoneAmbientBuffer();
+        short[] own = { 32000, 0 };
+        Assert.Same(own, buffer.Mix(own, 48000, 0, _ => true));
+        buffer.Add(1, new short[] { 32000, 10000 }, 48000, 0.5f, 0);
+        buffer.Add(2, new short[] { 20000, 20000 }, 48000, 0.5f, 0);
+        short[] mix = buffer.Mix(own, 48000, 0.1, id => id == 1);
+        Assert.InRange(mix[0], 31000, 32767);
+        Assert.InRange(mix[1], 4990, 5010);
+        Assert.Same(own, buffer.Mix(own, 48000, 0.5, _ => true));
+    }
 }
