@@ -40,6 +40,19 @@ public class JobTests
     }
 
     [Fact]
+    public void LeavingPlayerInCallIsHungUpAndTheirPhoneDespawned()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        var phone = lobby.Phone(guest);
+        Dial(lobby, host, guest); Tap(lobby, guest, "Répondre");
+        guest.Seat.Run(() => guest.Mod.OnDeinitializeMelon()); lobby.Players.Remove(guest); Stubs.Lobby.Leave(guest.Member);
+        lobby.Run(2);
+        Assert.True(phone == null);
+        Assert.Equal("Idle", host.Mod.View.Call.State);
+    }
+
+    [Fact]
     public void ContactIsAddedRenamedAndDeleted()
     {
         var (lobby, host, guest) = Lobby();
