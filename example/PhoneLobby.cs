@@ -25,6 +25,8 @@ public sealed class PhonePlayer
     public string UserData = "";
     /// <summary>The player's hand holds its phone while this is true.</summary>
     public bool Holding = true;
+    /// <summary>Another player whose phone this player's hand holds instead, when set.</summary>
+    public PhonePlayer Picked;
     public ulong Id => Member.PlayerID.PlatformID;
     public string Number => Mod.View.Number;
     public string Status => Mod.Status;
@@ -112,7 +114,7 @@ public sealed class PhoneLobby : IDisposable
 
     private void Hold(PhonePlayer p)
     {
-        GameObject phone = p.Holding ? Phone(p) : null;
+        GameObject phone = p.Picked != null ? Phone(p.Picked) : p.Holding ? Phone(p) : null;
         if (p.Member.RightHand.m_CurrentAttachedGO != phone) p.Member.RightHand.m_CurrentAttachedGO = phone;
     }
 
@@ -133,7 +135,7 @@ public sealed class PhoneLobby : IDisposable
     private List<(string label, UnityEngine.UI.Button button)> Labels(PhonePlayer p)
     {
         var found = new List<(string, UnityEngine.UI.Button)>();
-        GameObject phone = Phone(p);
+        GameObject phone = Phone(p.Picked ?? p);
         if (phone != null) Walk(phone.transform, null, found);
         return found;
     }

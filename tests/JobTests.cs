@@ -396,4 +396,20 @@ public class JobTests
         passer.Member.Rig.transform.position = new UnityEngine.Vector3(10, 0, 0); lobby.Run(3);
         Assert.Equal(0, Nodes());
     }
+
+    [Fact]
+    public void PickedUpPhoneShowsItsOwnersWallpaperFetchedAndOpensOnlyWithTheirPin()
+    {
+        var (lobby, host, guest) = Lobby();
+        using var _ = lobby;
+        string id = TakePhoto(lobby, host);
+        Tap(lobby, host, "Réglages"); Tap(lobby, host, "Apparence"); Tap(lobby, host, "Choisir dans la Galerie"); Tap(lobby, host, "[photo]");
+        host.Holding = false; guest.Holding = false; lobby.Run(1); guest.Picked = host;
+        Assert.True(lobby.Until(() => As(guest, () => guest.Mod.VisibleWallpaper == id && guest.Mod.Media.PictureFor(id) != null)), guest.Status);
+        Assert.True(lobby.Until(() => lobby.Buttons(guest).Contains("Valider")));
+        Pin(lobby, guest, "0000");
+        Assert.DoesNotContain("Contacts", lobby.Buttons(guest));
+        Pin(lobby, guest, "1234");
+        Assert.Equal(host.Number, Screen(guest).Number);
+    }
 }
