@@ -249,6 +249,9 @@ public class JobTests
         Assert.InRange(note.VoiceSeconds, 2, 3);
         Tap(lobby, host, "Messages"); Tap(lobby, host, "●"); Tap(lobby, host, "Écouter");
         Assert.True(lobby.Until(() => host.Mod.Notes.PlayingId == note.Voice), host.Status);
+        lobby.Run(note.VoiceSeconds - 1);
+        Assert.Equal(note.Voice, host.Mod.Notes.PlayingId);
+        Assert.True(lobby.Until(() => host.Mod.Notes.PlayingId == "", 2));
     }
 
     private static void JoinWindy(PhoneLobby lobby, PhonePlayer p, string handle)
