@@ -395,7 +395,7 @@ public class JobTests
         Assert.True(lobby.Until(() => VoiceSource(guest, "earpiece") != null && Nodes() > 0));
         lobby.Speak(passer, hello); lobby.Frame();
         object ambient = typeof(PhoneAmbientCapture).GetField("buffer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(guest.Mod.Ambient);
-        Assert.Equal(1, ((System.Collections.IDictionary)typeof(PhoneAmbientBuffer).GetField("tracks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ambient)).Count);
+        Assert.Single((System.Collections.IDictionary)typeof(PhoneAmbientBuffer).GetField("tracks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ambient));
         passer.Member.Rig.transform.position = new UnityEngine.Vector3(10, 0, 0); lobby.Run(3);
         Assert.Equal(0, Nodes());
     }
