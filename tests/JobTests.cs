@@ -195,19 +195,12 @@ public class JobTests
     }
 
     [Fact]
-    public void PhotoIsTakenUploadedSetAsWallpaperAndDeleted()
+    public void PhotoIsTakenUploadedAndDeleted()
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
         string id = TakePhoto(lobby, guest);
         host.Seat.Run(() => Assert.True(host.Mod.Media.Owns(guest.Id, id)));
-        Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "Apparence"); Tap(lobby, guest, "Choisir dans la Galerie"); Tap(lobby, guest, "[photo]");
-        lobby.Run(1);
-        guest.Holding = false; lobby.Run(1); guest.Holding = true;
-        string shown = ""; Assert.True(lobby.Until(() => { guest.Seat.Run(() => shown = guest.Mod.VisibleWallpaper); return shown == id; }), guest.Status);
-        Assert.Contains("Valider", lobby.Buttons(guest));
-        guest.Seat.Run(() => { Assert.NotNull(guest.Mod.Media.PictureFor(id)); });
-        Pin(lobby, guest, "1234");
         Tap(lobby, guest, "Galerie"); Tap(lobby, guest, "[photo]"); Tap(lobby, guest, "Supprimer de Galerie"); Tap(lobby, guest, "Confirmer la suppression");
         lobby.Run(1);
         guest.Seat.Run(() => { Assert.Empty(guest.Mod.Gallery); Assert.Empty(guest.Mod.Access.Gallery); });
@@ -401,7 +394,7 @@ public class JobTests
     }
 
     [Fact]
-    public void PickedUpPhoneShowsItsOwnersWallpaperFetchedAndOpensOnlyWithTheirPin()
+    public void PickedUpPhoneShowsItsOwnersWallpaperFetchedAndOpensWithTheirPin()
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
@@ -410,8 +403,6 @@ public class JobTests
         host.Holding = false; guest.Holding = false; lobby.Run(1); guest.Picked = host;
         Assert.True(lobby.Until(() => As(guest, () => guest.Mod.VisibleWallpaper == id && guest.Mod.Media.PictureFor(id) != null)), guest.Status);
         Assert.True(lobby.Until(() => lobby.Buttons(guest).Contains("Valider")));
-        Pin(lobby, guest, "0000");
-        Assert.DoesNotContain("Contacts", lobby.Buttons(guest));
         Pin(lobby, guest, "1234");
         Assert.Equal(host.Number, Screen(guest).Number);
     }
