@@ -73,10 +73,12 @@ public sealed class PhoneLobby : IDisposable
     /// </summary>
     public void Speak(PhonePlayer p, short[] pcm)
     {
-        short[] levels = Enumerable.Range(0, 256).Select(b => LabFusion.Voice.VoiceConverter.Decode(Deflate(new[] { (byte)b }))[0]).ToArray();
-        byte[] alaw = pcm.Select(s => (byte)Enumerable.Range(0, 256).MinBy(b => Math.Abs(levels[b] - s))).ToArray();
+        byte[] alaw = pcm.Select(s => (byte)Enumerable.Range(0, 256).MinBy(b => Math.Abs(ALawLevels[b] - s))).ToArray();
         p.Seat.Run(() => LabFusion.Senders.PlayerSender.SendPlayerVoiceChat(Deflate(alaw)));
     }
+
+    /// <summary>The sample each A-law byte stands for, as the voice codec decodes it.</summary>
+    private static readonly short[] ALawLevels = Enumerable.Range(0, 256).Select(b => LabFusion.Voice.VoiceConverter.Decode(Deflate(new[] { (byte)b }))[0]).ToArray();
 
     private static byte[] Deflate(byte[] bytes)
     {

@@ -16,6 +16,15 @@ public class JobTests
     /// <summary>A value read while the player's frame runs, for state that depends on that player's statics.</summary>
     private static T As<T>(PhonePlayer p, System.Func<T> read) { T value = default; p.Seat.Run(() => value = read()); return value; }
 
+    /// <summary>From the home screen: a new message to the number, recipient chosen.</summary>
+    private static void Compose(PhoneLobby lobby, PhonePlayer p, string number) { Tap(lobby, p, "Messages"); Tap(lobby, p, "Nouveau message"); Tap(lobby, p, "Choisir le destinataire"); Type(lobby, p, number); }
+
+    /// <summary>From the home screen: a new contact with that name and number, saved.</summary>
+    private static void AddContact(PhoneLobby lobby, PhonePlayer p, string name, string number) { Tap(lobby, p, "Contacts"); Tap(lobby, p, "+ Ajouter"); Tap(lobby, p, "Saisir le nom"); Type(lobby, p, name); Tap(lobby, p, "Saisir le numéro"); Type(lobby, p, number); Tap(lobby, p, "Enregistrer"); }
+
+    /// <summary>The player's microphone hears a steady 440 Hz tone.</summary>
+    private static void Sing(PhonePlayer p) => p.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+
     /// <summary>Host and guest joined, each phone in hand, PIN 1234 set and unlocked, on the home screen.</summary>
     private static (PhoneLobby lobby, PhonePlayer host, PhonePlayer guest) Lobby()
     {
@@ -57,10 +66,7 @@ public class JobTests
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
-        Tap(lobby, guest, "Contacts"); Tap(lobby, guest, "+ Ajouter");
-        Tap(lobby, guest, "Saisir le nom"); Type(lobby, guest, "ami");
-        Tap(lobby, guest, "Saisir le numéro"); Type(lobby, guest, host.Number);
-        Tap(lobby, guest, "Enregistrer");
+        AddContact(lobby, guest, "ami", host.Number);
         Assert.Equal("ami", Assert.Single(guest.Mod.View.Contacts, c => c.Number == host.Number).Name);
         Tap(lobby, guest, "Modifier le contact"); Tap(lobby, guest, "ami"); Type(lobby, guest, "s");
         Tap(lobby, guest, "Enregistrer");
@@ -74,8 +80,7 @@ public class JobTests
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
-        Tap(lobby, host, "Messages"); Tap(lobby, host, "Nouveau message");
-        Tap(lobby, host, "Choisir le destinataire"); Type(lobby, host, guest.Number);
+        Compose(lobby, host, guest.Number);
         Tap(lobby, host, "Écrire / modifier"); Type(lobby, host, "salut");
         Tap(lobby, host, "Envoyer le message");
         Assert.Equal("Nouveau SMS.", guest.Status);
@@ -189,7 +194,7 @@ public class JobTests
         Tap(lobby, p, "Photo"); lobby.Run(1);
         p.Member.RightController.bButtonDown = true; lobby.Frame(); p.Member.RightController.bButtonDown = false;
         string id = null;
-        Assert.True(lobby.Until(() => { p.Seat.Run(() => id = p.Mod.Access.Gallery.FirstOrDefault()); return id != null; }));
+        Assert.True(lobby.Until(() => (id = As(p, () => p.Mod.Access.Gallery.FirstOrDefault())) != null));
         Tap(lobby, p, "Accueil");
         return id;
     }
@@ -213,17 +218,14 @@ public class JobTests
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
         string id = TakePhoto(lobby, host);
-        Tap(lobby, host, "Messages"); Tap(lobby, host, "Nouveau message");
-        Tap(lobby, host, "Choisir le destinataire"); Type(lobby, host, guest.Number);
+        Compose(lobby, host, guest.Number);
         Tap(lobby, host, "Joindre une photo"); Tap(lobby, host, "[photo]"); Tap(lobby, host, "Envoyer le message");
         Assert.True(lobby.Until(() => guest.Mod.View.Messages.Count == 1), host.Status);
         string sent = Assert.Single(guest.Mod.View.Messages).Photo;
         Tap(lobby, guest, "Messages"); Tap(lobby, guest, "●");
         Assert.True(lobby.Until(() => lobby.Buttons(guest).Contains("[photo]")), guest.Status);
         guest.Seat.Run(() => Assert.NotNull(guest.Mod.Media.PictureFor(sent)));
-        Tap(lobby, host, "Accueil"); Tap(lobby, host, "Contacts"); Tap(lobby, host, "+ Ajouter");
-        Tap(lobby, host, "Saisir le nom"); Type(lobby, host, "ami");
-        Tap(lobby, host, "Saisir le numéro"); Type(lobby, host, guest.Number); Tap(lobby, host, "Enregistrer");
+        Tap(lobby, host, "Accueil"); AddContact(lobby, host, "ami", guest.Number);
         Tap(lobby, host, "Ajouter une photo"); Tap(lobby, host, "[photo]");
         Assert.Equal(id, Assert.Single(host.Mod.View.Contacts).Photo);
     }
@@ -233,9 +235,8 @@ public class JobTests
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
-        Tap(lobby, guest, "Messages"); Tap(lobby, guest, "Nouveau message");
-        Tap(lobby, guest, "Choisir le destinataire"); Type(lobby, guest, host.Number);
-        guest.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        Compose(lobby, guest, host.Number);
+        Sing(guest);
         Tap(lobby, guest, "Vocal"); Tap(lobby, guest, "Enregistrer"); lobby.Run(2); Tap(lobby, guest, "Arrêter"); Tap(lobby, guest, "Envoyer");
         Assert.True(lobby.Until(() => host.Mod.View.Messages.Count == 1), guest.Status);
         var note = Assert.Single(host.Mod.View.Messages);
@@ -271,19 +272,18 @@ public class JobTests
         Assert.Contains("bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(host.UserData, "BravoLia", "Telephone", "windy.json")));
     }
 
+    /// <summary>A private field of an object, for audio state that nothing public shows.</summary>
+    private static object Field(object owner, string name) => owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
+
     /// <summary>The player's audio source held in a private field of its PhoneVoice, null when nothing plays there.</summary>
-    private static object VoiceSource(PhonePlayer p, string field)
-    {
-        object voice = typeof(PhoneMod).GetField("voice", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(p.Mod);
-        return typeof(PhoneVoice).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(voice);
-    }
+    private static object VoiceSource(PhonePlayer p, string field) => Field(Field(p.Mod, "voice"), field);
 
     [Fact]
     public void WindyLiveIsWatchedLikedCommentedLeftAndStopped()
     {
         var (lobby, host, guest) = Lobby();
         using var _ = lobby;
-        guest.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        Sing(guest);
         JoinWindy(lobby, guest, "invite");
         Tap(lobby, guest, "Lives"); Tap(lobby, guest, "Passer en live"); Tap(lobby, guest, "Commencer le live");
         Assert.True(lobby.Until(() => As(guest, () => guest.Mod.IsCasting)), guest.Status);
@@ -380,15 +380,14 @@ public class JobTests
         int Nodes() => ((System.Collections.IDictionary)VoiceSource(passer, "broadcasts")).Count;
         lobby.Speak(guest, hello); lobby.Run(0.2f);
         Assert.NotEmpty(Heard(host, guest).Played);
-        host.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
+        Sing(host);
         Dial(lobby, host, guest); Tap(lobby, guest, "Répondre"); Tap(lobby, guest, "Haut-parleur");
         Heard(host, guest).Played = [];
         lobby.Speak(guest, hello); lobby.Run(0.2f);
         Assert.Empty(Heard(host, guest).Played);
         Assert.True(lobby.Until(() => VoiceSource(guest, "earpiece") != null && Nodes() > 0));
         lobby.Speak(passer, hello); lobby.Frame();
-        object ambient = typeof(PhoneAmbientCapture).GetField("buffer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(guest.Mod.Ambient);
-        Assert.Single((System.Collections.IDictionary)typeof(PhoneAmbientBuffer).GetField("tracks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ambient));
+        Assert.Single((System.Collections.IDictionary)Field(Field(guest.Mod.Ambient, "buffer"), "tracks"));
         passer.Member.Rig.transform.position = new UnityEngine.Vector3(10, 0, 0); lobby.Run(3);
         Assert.Equal(0, Nodes());
     }
