@@ -1061,10 +1061,10 @@ public sealed class PhoneApp
 	{
 		selectedMessage = null; mod.Notes?.Clear();
 		number = name = body = attached = viewing = windyName = windyBody = windyPhoto = liveText = "";
-		contactSearch = pinError = pinFirst = pin = editField = returnPage = amount = "";
-		// bankClosing is reset before Go, so leaving an open bank page here still sets it again
-		// and sends "bankLock".
-		pinConfirm = wasUnlocked = bankClosing = false; windySelected = null; Go("home");
+		contactSearch = pinError = pinFirst = pin = editField = amount = "";
+		// bankClosing is reset before Go, and returnPage after it, so leaving an open bank page
+		// here, or the keyboard of the transfer form, still sets it again and sends "bankLock".
+		pinConfirm = wasUnlocked = bankClosing = false; windySelected = null; Go("home"); returnPage = "";
 	}
 	/// <summary>
 	/// Handles lock and unlock edges, live stream changes and banner expiry on every tick, before
