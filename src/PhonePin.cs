@@ -36,7 +36,7 @@ public static class PhonePin
     /// <summary>Compares a code with stored material in constant time.</summary>
     public static bool Verify(string? pin, string? salt, string? hash)
     {
-        if (!Valid(pin) || salt == "" || hash == "")
+        if (!Valid(pin) || string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash))
             return false;
         try
         {

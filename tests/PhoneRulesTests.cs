@@ -21,6 +21,7 @@ public class PhoneRulesTests
         Assert.True(PhonePin.Verify("0123", salt, hash));
         Assert.False(PhonePin.Verify("0124", salt, hash));
         Assert.False(PhonePin.Verify("0123", "pas du base64", hash));
+        Assert.False(PhonePin.Verify("0123", null, hash));
         Assert.Throws<InvalidOperationException>(() => PhonePin.Hash("12", salt));
     }
 
