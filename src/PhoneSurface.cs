@@ -467,7 +467,7 @@ public sealed class PhoneSurface : IDisposable
 		// Set first so that a cursor callback arriving later destroys its cursor instead of
 		// attaching it.
 		disposed = true;
-		foreach (Sprite? sprite in icons.Values) { GameObject.Destroy(sprite!.texture); GameObject.Destroy(sprite); }
+		foreach (Sprite? sprite in icons.Values) if (sprite != null) { GameObject.Destroy(sprite.texture); GameObject.Destroy(sprite); }
 		icons.Clear();
 		if (cursor != null) GameObject.Destroy(cursor.gameObject);
 		if (root != null) GameObject.Destroy(root);
