@@ -124,10 +124,10 @@ public sealed class PhoneVoiceNotes : IDisposable {
   if(n.Kind=="uploadFailed"){upload="";mod.LocalStatus(n.Text);return true;}
   if(n.Kind!="uploadReady")return false;
   string id=upload;upload="";
-  // On success, the draft is cached under the upload id and an sms request carries that id to the
-  // recipient. If scope was lost in the meantime, the upload is forgotten but the reply still
+  // On success, the draft is cached under the upload id, after the oldest cached note if the cache
+  // is full, and an sms request carries that id to the recipient. If scope was lost in the meantime, the upload is forgotten but the reply still
   // counts as handled.
-  if(Scope){local.Save(0,id,draft!);mod.Request("sms",recipient,"","","",false,0,"",0,id);draft=null;mod.VoiceSent();mod.RefreshApp();}
+  if(Scope){local.Evict();local.Save(0,id,draft!);mod.Request("sms",recipient,"","","",false,0,"",0,id);draft=null;mod.VoiceSent();mod.RefreshApp();}
   return true;
  }
  public void SaveUpload(ulong actor,PhoneMediaChunk chunk,byte[] bytes){
@@ -157,7 +157,7 @@ public sealed class PhoneVoiceNotes : IDisposable {
  /// Unknown ids are ignored. PlayingId is set after Play because Play calls StopPlayback, which
  /// resets it.
  /// </summary>
- public void Receive(string id,byte[] bytes){if(!mod.IsVoiceKnown(id))return;local.Save(0,id,bytes);if(pending==id){pending="";Play(bytes);PlayingId=id;}mod.RefreshApp();}
+ public void Receive(string id,byte[] bytes){if(!mod.IsVoiceKnown(id))return;local.Evict();local.Save(0,id,bytes);if(pending==id){pending="";Play(bytes);PlayingId=id;}mod.RefreshApp();}
  public void Listen(string id){
   if(!mod.IsVoiceKnown(id)||pending==id)return;
   StopPlayback();

@@ -159,6 +159,15 @@ public sealed class PhoneNoteStore
             }
         }
     }
+    /// <summary>
+    /// Drops the oldest notes until one more fits under the total limit, for the local cache, whose
+    /// notes can be fetched from the host again.
+    /// </summary>
+    public void Evict()
+    {
+        foreach (var f in Directory.GetFiles(folder, "*.owner").OrderBy(File.GetLastWriteTimeUtc).SkipLast(totalLimit - 1))
+            Forget(System.IO.Path.GetFileNameWithoutExtension(f));
+    }
     public void Forget(string id) { File.Delete(PathFor(id, ".note")); File.Delete(PathFor(id, ".owner")); }
     public bool TryRead(string id, out byte[] bytes)
     {

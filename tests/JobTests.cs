@@ -237,6 +237,8 @@ public class JobTests
         using var _ = lobby;
         Compose(lobby, guest, host.Number);
         Sing(guest);
+        foreach (var p in new[] { guest, host })
+            for (int i = 0; i < 2000; i++) File.WriteAllText(Path.Combine(p.UserData, "BravoLia", "Telephone", "voice-cache", Guid.NewGuid().ToString("N") + ".owner"), "0");
         Tap(lobby, guest, "Vocal"); Tap(lobby, guest, "Enregistrer"); lobby.Run(2); Tap(lobby, guest, "Arrêter"); Tap(lobby, guest, "Envoyer");
         Assert.True(lobby.Until(() => host.Mod.View.Messages.Count == 1), guest.Status);
         var note = Assert.Single(host.Mod.View.Messages);
