@@ -163,8 +163,8 @@ public sealed class PhoneMedia : IDisposable
         {
             var work=captured.Dequeue();
             // A captured photo whose owner differs from the current screen owner is dropped here
-            // without uploading.
-            if(work.Owner==mod.ScreenOwner){nextUpload=now+2.1f;StartUpload(work.Id,"","","galleryAdd");}
+            // without uploading; one that fails to start shows why and the tick goes on.
+            if(work.Owner==mod.ScreenOwner){nextUpload=now+2.1f;try{StartUpload(work.Id,"","","galleryAdd");}catch(Exception e){mod.LocalStatus(e.Message);}}
         }
         string live=mod.Live.Active?.Id??"";
         // A change of broadcast resets both frame counters, so the new stream's frame 1 is
@@ -355,9 +355,9 @@ public sealed class PhoneMedia : IDisposable
         // texture.
         try{if(!ImageConversion.LoadImage(texture,bytes,false))throw new InvalidOperationException("Photo illisible.");}catch{UnityEngine.Object.Destroy(texture);throw;}
         if(thumbnails.TryGetValue(id,out var old)&&old!=null)UnityEngine.Object.Destroy(old);
-        // The cache holds 18 textures; the nineteenth evicts and destroys whichever key
-        // Keys.First() returns.
-        if(thumbnails.Count>=18){string first=thumbnails.Keys.First();UnityEngine.Object.Destroy(thumbnails[first]);thumbnails.Remove(first);}
+        // The cache holds 18 textures; the nineteenth evicts and destroys the first key that is not
+        // the photo being viewed.
+        if(thumbnails.Count>=18){string first=thumbnails.Keys.First(k=>thumbnails[k]!=OpenPhoto);UnityEngine.Object.Destroy(thumbnails[first]);thumbnails.Remove(first);}
         // If this photo is the one being viewed, OpenPhoto switches to it when the download
         // finishes.
         thumbnails[id]=texture;wanted.Remove(id);fetchAttempts.Remove(id);if(pendingPhoto==id)OpenPhoto=texture;mod.RefreshApp();return texture;
