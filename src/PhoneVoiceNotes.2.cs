@@ -125,8 +125,8 @@ public sealed class PhoneVoiceNotes : IDisposable {
   if(n.Kind!="uploadReady")return false;
   string id=upload;upload="";
   // On success, the draft is cached under the upload id, after the oldest cached note if the cache
-  // is full, and an sms request carries that id to the recipient. If scope was lost in the meantime, the upload is forgotten but the reply still
-  // counts as handled.
+  // is full, and an sms request carries that id to the recipient. If scope was lost in the
+  // meantime, the upload is forgotten but the reply still counts as handled.
   if(Scope){local.Evict();local.Save(0,id,draft!);mod.Request("sms",recipient,"","","",false,0,"",0,id);draft=null;mod.VoiceSent();mod.RefreshApp();}
   return true;
  }

@@ -22,6 +22,9 @@ public class JobTests
     /// <summary>From the home screen: a new contact with that name and number, saved.</summary>
     private static void AddContact(PhoneLobby lobby, PhonePlayer p, string name, string number) { Tap(lobby, p, "Contacts"); Tap(lobby, p, "+ Ajouter"); Tap(lobby, p, "Saisir le nom"); Type(lobby, p, name); Tap(lobby, p, "Saisir le numéro"); Type(lobby, p, number); Tap(lobby, p, "Enregistrer"); }
 
+    /// <summary>A file or folder in the player's phone data folder.</summary>
+    private static string Data(PhonePlayer p, string name) => Path.Combine(p.UserData, "BravoLia", "Telephone", name);
+
     /// <summary>The player's microphone hears a steady 440 Hz tone.</summary>
     private static void Sing(PhonePlayer p) => p.Seat.Run(() => UnityEngine.Microphone.Input = t => 0.3f * (float)System.Math.Sin(2 * System.Math.PI * 440 * t));
 
@@ -165,7 +168,7 @@ public class JobTests
         Assert.False(lobby.Menu(guest, "Taille +10 %"));
         Assert.True(lobby.Menu(host, "Taille +10 %")); lobby.Run(0.5f);
         Assert.Equal(1.1f, guest.Mod.View.Configuration.Screen.SizeMultiplier, 3);
-        string file = Path.Combine(host.UserData, "BravoLia", "Telephone", "configuration.json");
+        string file = Data(host, "configuration.json");
         Assert.Equal(1.1, System.Text.Json.JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("Screen").GetProperty("SizeMultiplier").GetDouble(), 3);
         for (int i = 0; i < 51; i++) { lobby.Menu(host, "X +1 cm"); lobby.Frame(); }
         lobby.Run(0.5f);
@@ -238,7 +241,7 @@ public class JobTests
         Compose(lobby, guest, host.Number);
         Sing(guest);
         foreach (var p in new[] { guest, host })
-            for (int i = 0; i < 2000; i++) File.WriteAllText(Path.Combine(p.UserData, "BravoLia", "Telephone", "voice-cache", Guid.NewGuid().ToString("N") + ".owner"), "0");
+            for (int i = 0; i < 2000; i++) File.WriteAllText(Path.Combine(Data(p, "voice-cache"), Guid.NewGuid().ToString("N") + ".owner"), "0");
         Tap(lobby, guest, "Vocal"); Tap(lobby, guest, "Enregistrer"); lobby.Run(2); Tap(lobby, guest, "Arrêter"); Tap(lobby, guest, "Envoyer");
         Assert.True(lobby.Until(() => host.Mod.View.Messages.Count == 1), guest.Status);
         var note = Assert.Single(host.Mod.View.Messages);
@@ -271,7 +274,7 @@ public class JobTests
         Assert.True(lobby.Until(() => lobby.Buttons(host).Contains("[photo]")), host.Status);
         Tap(lobby, host, "Plus ancien"); lobby.Run(0.5f);
         Assert.Equal(("invite", "bonjour", 1), (host.Mod.Windy.Posts[0].Handle, host.Mod.Windy.Posts[0].Text, host.Mod.Windy.Offset));
-        Assert.Contains("bonjour", System.IO.File.ReadAllText(System.IO.Path.Combine(host.UserData, "BravoLia", "Telephone", "windy.json")));
+        Assert.Contains("bonjour", File.ReadAllText(Data(host, "windy.json")));
     }
 
     /// <summary>A private field of an object, for audio state that nothing public shows.</summary>
@@ -366,7 +369,7 @@ public class JobTests
         Tap(lobby, guest, "Accueil"); Tap(lobby, guest, "Réglages"); Tap(lobby, guest, "− 10 %"); Tap(lobby, guest, "Langue"); Tap(lobby, guest, "English");
         Tap(lobby, guest, "Back"); Assert.Contains("Calls: Crystal", lobby.Buttons(guest));
         Tap(lobby, guest, "Home"); Assert.Contains("Settings", lobby.Buttons(guest));
-        var saved = System.Text.Json.JsonSerializer.Deserialize<PhonePreferences>(System.IO.File.ReadAllText(System.IO.Path.Combine(guest.UserData, "BravoLia", "Telephone", "preferences.json")));
+        var saved = System.Text.Json.JsonSerializer.Deserialize<PhonePreferences>(File.ReadAllText(Data(guest, "preferences.json")));
         Assert.Equal(("en", 1, 0.9f), (saved.Language, saved.CallTone, saved.RingVolume));
     }
 
