@@ -25,7 +25,6 @@ using LabFusion.Entities;
 using LabFusion.Player;
 using LabFusion.Network;
 using LabFusion.Scene;
-using LabFusion.SDK.Metadata;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -68,7 +67,7 @@ public sealed class PhoneMod : MelonMod
     /// Live audio frames waiting for OnUpdate. Host marks frames the host must forward; frames
     /// without it are played locally.
     /// </summary>
-    private readonly ConcurrentQueue<(ulong Physical, string Id, uint Sequence, byte[] Bytes, bool Host)> liveAudio = new();
+    private readonly ConcurrentQueue<(ulong Actor, string Id, uint Sequence, byte[] Bytes, bool Host)> liveAudio = new();
     /// <summary>
     /// The last phone each actor physically held while sending an access command. PublishAccess
     /// falls back to it when there is no valid lease, and CanReadPhoto uses it to serve the
@@ -253,7 +252,7 @@ public sealed class PhoneMod : MelonMod
     /// </summary>
     public void EnqueueAccess(PhoneAccessView v) { if (accessViews.Count < 32) accessViews.Enqueue(v); }
     public void EnqueueLive(WindyLiveView v) { if (liveViews.Count < 32) liveViews.Enqueue(v); }
-    public void EnqueueLiveVoice(ulong a, string id, uint seq, byte[] bytes, bool host) { if (liveAudio.Count < 64) liveAudio.Enqueue((a, id, seq, bytes, host)); }
+    public void EnqueueLiveVoice(ulong actor, string id, uint seq, byte[] bytes, bool host) { if (liveAudio.Count < 64) liveAudio.Enqueue((actor, id, seq, bytes, host)); }
 
     /// <summary>
     /// Counts a hand as holding the phone when the attached object is the phone body, a child of
@@ -385,8 +384,8 @@ public sealed class PhoneMod : MelonMod
             // A successful renewal keeps the actor's live presence alive. A failed one disconnects
             // them from lives, and the light view then carries no token, which relocks their
             // screen.
-            bool camera = access.Renew(actor, c.Owner, c.Device.Value, c.Access, true, Time.realtimeSinceStartup);
-            if (camera) lives.Pulse(actor, Time.realtimeSinceStartup); else lives.Disconnect(actor);
+            bool renewed = access.Renew(actor, c.Owner, c.Device.Value, c.Access, true, Time.realtimeSinceStartup);
+            if (renewed) lives.Pulse(actor, Time.realtimeSinceStartup); else lives.Disconnect(actor);
             PublishAccess(actor, light: true);
             PublishLive(actor);
             return true;
@@ -607,8 +606,8 @@ public sealed class PhoneMod : MelonMod
         // At most 64 live audio frames per frame. Host frames are forwarded only when this peer is
         // host, and frames relayed by the host are played locally.
         for (int i = 64; i-- > 0 && liveAudio.TryDequeue(out var frame);)
-            if (frame.Host && host) ForwardLiveVoice(frame.Physical, frame.Id, frame.Sequence, frame.Bytes);
-            else if (!frame.Host) voice.ReceiveLive(this, frame.Physical, frame.Id, frame.Sequence, frame.Bytes);
+            if (frame.Host && host) ForwardLiveVoice(frame.Actor, frame.Id, frame.Sequence, frame.Bytes);
+            else if (!frame.Host) voice.ReceiveLive(this, frame.Actor, frame.Id, frame.Sequence, frame.Bytes);
     }
     /// <summary>
     /// Calls to a number go to whoever currently holds a valid lease on that owner's phone, so a
@@ -689,9 +688,9 @@ public sealed class PhoneMod : MelonMod
     private void AcceptLive(WindyLiveView v)
     {
         if (v.Protocol != 16 || v.Player != PlayerIDManager.LocalPlatformID || v.Session != View.Session ||
-            v.Revision <= Live.Revision || v.Available == null || v.Comments == null || v.Available.Count > 4 || v.Comments.Count > 12 ||
+            v.Revision <= Live.Revision || v.Available == null || v.Comments == null || v.Available.Count > PhoneLive.MaxStreams || v.Comments.Count > 12 ||
             v.Available.Any(s => s == null || !Guid.TryParseExact(s.Id, "N", out _) || s.Handle == null || s.Handle.Length > 20) ||
-            v.Comments.Any(c => c == null || c.Text == null || c.Text.Length > 140)) return;
+            v.Comments.Any(c => c == null || c.Text == null || c.Text.Length > PhoneLive.MaxComment)) return;
         // Changes are detected by comparing the JSON of the active stream, comments and available
         // list, so a refresh happens only on a visible difference.
         bool changed = JsonSerializer.Serialize(v.Active) != JsonSerializer.Serialize(Live.Active) || v.Casting != Live.Casting || v.Liked != Live.Liked ||
@@ -1038,7 +1037,7 @@ public sealed class PhoneMod : MelonMod
             if (command.Operation == "spawn") { if (loading) throw new InvalidOperationException("Attendre le chargement."); devices.Ensure(player, configuration, true, DeviceHeld); access.Lock(id); Publish(id); return; }
             // Fetching the wallpaper needs only a physical hold, not a lease, because it is shown
             // on the lock screen.
-            if (command.Operation == "wallpaperFetch") { if (command.Device is not { } fd || !ServerHolds(id, command.Owner, fd) || !service.IsWallpaper(command.Owner, command.Photo)) throw new InvalidOperationException("Fond d’écran indisponible."); Media.Fetch(id, command.Photo); return; }
+            if (command.Operation == "wallpaperFetch") { if (command.Device is not { } device || !ServerHolds(id, command.Owner, device) || !service.IsWallpaper(command.Owner, command.Photo)) throw new InvalidOperationException("Fond d’écran indisponible."); Media.Fetch(id, command.Photo); return; }
             ulong owner = AuthorizedOwner(id, command);
             if (HandleBankAccess(id, owner, command)) return;
             // An empty photo clears the wallpaper; any other photo must belong to the owner.
@@ -1131,7 +1130,7 @@ public sealed class PhoneMod : MelonMod
             if (!voiceReady.TryGetValue(targetId.PlatformID, out bool peerVoice) || !peerVoice) throw new InvalidOperationException("Correspondant indisponible : vérifier sa version du mod et sa voix Fusion.");
             // The callee must be in the current level and not loading, read from their network
             // metadata.
-            if (!NetworkSceneManager.InCurrentLevel(targetId) || ((MetadataVariableT<bool>)targetId.Metadata.Loading).GetValue()) throw new InvalidOperationException("Le correspondant charge une map.");
+            if (!NetworkSceneManager.InCurrentLevel(targetId) || targetId.Metadata.Loading.GetValue()) throw new InvalidOperationException("Le correspondant charge une map.");
             if (lives.Casting(id) != "" || lives.Watching(id) != "" || lives.Casting(targetId.PlatformID) != "" || lives.Watching(targetId.PlatformID) != "")
                 throw new InvalidOperationException("Quitter le live avant l’appel.");
             if (calls.Busy(id) || calls.Busy(targetId.PlatformID)) throw new InvalidOperationException("Ce correspondant est occupé.");
@@ -1266,8 +1265,8 @@ public sealed class PhoneMod : MelonMod
                 // 2 m of the speaking phone.
                 if (listener == null || !listener.IsValid || listener.PlatformID == actor || listener.PlatformID == peer || !listenReady.TryGetValue(listener.PlatformID, out bool listening) || !listening ||
                     !Head(listener, out var head) || !Within(head, source.transform.position, 2f)) continue;
-                var d = PhoneSpeakerPacket.Create(speakerCall, device.Value, PhoneVoicePacket.Create(call, actor, sequence, audio));
-                if (listener.IsMe) EnqueueSpeaker(d); else PhoneNearbyTransport.Speaker(d, listener.SmallID);
+                var packet = PhoneSpeakerPacket.Create(speakerCall, device.Value, PhoneVoicePacket.Create(call, actor, sequence, audio));
+                if (listener.IsMe) EnqueueSpeaker(packet); else PhoneNearbyTransport.Speaker(packet, listener.SmallID);
             }
         }
     }
@@ -1315,7 +1314,7 @@ public sealed class PhoneMod : MelonMod
         view.Configuration.Validate();
         var callUpdate = new PhoneCallUpdate { Session = view.Session, Player = view.Player, Revision = view.CallRevision, Call = view.Call };
         // View keeps the previous call until AcceptCall decides whether the view's call is newer.
-        var oldCall = View.Call; long oldCallRevision = View.CallRevision; view.Call = oldCall; view.CallRevision = oldCallRevision; View = view; AcceptCall(callUpdate);
+        view.Call = View.Call; view.CallRevision = View.CallRevision; View = view; AcceptCall(callUpdate);
         Status = view.Notice != "" ? view.Notice : view.DeviceStatus;
         if (menuNumber != null) menuNumber.ElementName = "Mon numéro : " + PhoneService.Display(view.Number);
         if (menuStatus != null) menuStatus.ElementName = Status;
@@ -1350,7 +1349,7 @@ public sealed class PhoneMod : MelonMod
         {
             // Page offsets must be from 0 to 299; the same 300 limit is enforced on the feed total
             // in AcceptWindy.
-            if (c.Offset < 0 || c.Offset >= 300) throw new InvalidOperationException("Page Windy invalide.");
+            if (c.Offset < 0 || c.Offset >= PhoneWindy.MaxPosts) throw new InvalidOperationException("Page Windy invalide.");
             windyOffsets[id] = c.Offset; PublishWindy(id); return;
         }
         if (c.Operation == "windyJoin")
@@ -1397,14 +1396,14 @@ public sealed class PhoneMod : MelonMod
     {
         if (v.Protocol != 16 || v.Player != PlayerIDManager.LocalPlatformID || v.Session != View.Session || (ScreenUnlocked && v.Owner != ScreenOwner) || (v.Revision <= Windy.Revision ||
             v.Posts == null || v.Posts.Count > 1 || v.Total < 0)) return;
-        if (v.Total > 300) return;
+        if (v.Total > PhoneWindy.MaxPosts) return;
         // The feed photo set is emptied once it passes 1000 entries.
         if (publicPhotos.Count > 1000) publicPhotos.Clear();
         foreach (var post in v.Posts)
         {
             // Post ids must be GUIDs, text at most 280 characters, and photos empty or a GUID; one
             // bad post stops the whole view from being taken.
-            if (post == null || !Guid.TryParseExact(post.Id, "N", out _) || post.Text == null || post.Text.Length > 280 || post.Photo == null || (post.Photo != "" && !Guid.TryParseExact(post.Photo, "N", out _))) return;
+            if (post == null || !Guid.TryParseExact(post.Id, "N", out _) || post.Text == null || post.Text.Length > PhoneWindy.MaxText || post.Photo == null || (post.Photo != "" && !Guid.TryParseExact(post.Photo, "N", out _))) return;
             if (post.Photo != "") publicPhotos.Add(post.Photo);
         }
         // The app's posted callback runs only when the notice text is the exact one the host sends
@@ -1428,7 +1427,7 @@ public sealed class PhoneMod : MelonMod
     /// </summary>
     public bool CanReadPhoto(ulong actor, string id)
     {
-        if (service != null && inspected.TryGetValue(actor, out var slot) && service.IsWallpaper(slot.Owner, id) && ServerHolds(actor, slot.Owner, slot.Device)) return true;
+        if (service != null && inspected.TryGetValue(actor, out var device) && service.IsWallpaper(device.Owner, id) && ServerHolds(actor, device.Owner, device.Device)) return true;
         return LeaseValid(actor) && (service != null && service.CanReadPhoto(access.Get(actor).Owner, id) || windy != null && windy.PhotoReferenced(id));
     }
     public bool CanReadVoice(ulong actor, string id) => LeaseValid(actor) && service != null && service.CanReadVoice(access.Get(actor).Owner, id);
@@ -1455,7 +1454,7 @@ public sealed class PhoneMod : MelonMod
     private static bool Head(PlayerID id, out Vector3 head)
     {
         head = default;
-        if (!NetworkSceneManager.InCurrentLevel(id) || ((MetadataVariableT<bool>)id.Metadata.Loading).GetValue()) return false;
+        if (!NetworkSceneManager.InCurrentLevel(id) || id.Metadata.Loading.GetValue()) return false;
         if (!NetworkPlayerManager.TryGetPlayer(id.SmallID, out var p) || !p.HasRig || p.RigRefs.Head == null) return false;
         head = p.RigRefs.Head.position; return true;
     }
@@ -1643,7 +1642,7 @@ public sealed class PhoneMod : MelonMod
     {
         // Builds the BoneMenu page. The number and status entries are kept so Accept and Notice
         // can rewrite their labels.
-        Menu.Initialize(); var root = menuRoot = Page.Root.CreatePage("Téléphone", Color.cyan, 0, true); var page = root;
+        Menu.Initialize(); var page = menuRoot = Page.Root.CreatePage("Téléphone", Color.cyan, 0, true);
         menuNumber = page.CreateFunction("Mon numéro : en attente", Color.white, () => { });
         menuStatus = page.CreateFunction(Status, Color.white, () => { });
         page.CreateFunction("Synchroniser", Color.cyan, () => Request("sync"));
@@ -1655,7 +1654,7 @@ public sealed class PhoneMod : MelonMod
         page.CreateFunction("Activer / couper ma caméra", Color.cyan, () => Request("video", call: View.Call.Id, enabled: !View.Call.Video));
         page.CreateFunction("Diagnostic audio", Color.white, () => LoggerInstance.Msg($"Voix prête={PhoneVoice.Ready}, appel={View.Call.State}, pair={View.Call.Number}, micro coupé={CallMicMuted}"));
         page.CreateFunction("Diagnostic écran", Color.white, () => LoggerInstance.Msg($"Session={View.Session}, téléphone={View.Device}, écran={surface!=null}, placement={surface?.PlacementInfo}, état={Status}"));
-        var admin = menuAdmin = page = page.CreatePage("Écran — hôte uniquement", Color.yellow, 0, false);
+        var admin = menuAdmin = page.CreatePage("Écran — hôte uniquement", Color.yellow, 0, false);
         admin.CreateFunction("Inverser la face", Color.cyan, () => Configure(s => s.ReverseFace = !s.ReverseFace));
         // Size steps multiply or divide by 1.1, so +10 % followed by -10 % returns to the same
         // size.
