@@ -128,7 +128,7 @@ public sealed class PhoneApp
 	/// Id of the active live seen on the previous tick, used to detect a newly started or ended
 	/// live.
 	/// </summary>
-	private string liveUiId = "";
+	private string lastLiveId = "";
 	/// <summary>
 	/// Newest first and capped at 20, shared by every phone owner; each view filters it by Owner
 	/// against the screen's owner.
@@ -141,7 +141,7 @@ public sealed class PhoneApp
 	/// <summary>
 	/// Earliest time for the next timed redraw of the nearby and voice recorder pages.
 	/// </summary>
-	private float nextMessagesUi;
+	private float nextTimedRedraw;
 	private PhoneSms selectedMessage;
 	private static readonly Color ContactGreen = new(0.06f, 0.6f, 0.37f);
 	private static readonly Color ContactRed = new(0.85f, 0.16f, 0.23f);
@@ -252,7 +252,7 @@ public sealed class PhoneApp
 	/// Per-field length limits; a key that would push the value past its limit is dropped whole, so
 	/// an amount of 12 characters takes no more digits, and fields that are not listed get 320.
 	/// </summary>
-	private void Add(string value) { int limit = editField == "dialNumber" ? 11 : editField == "contactSearch" ? 32 : editField == "liveText" ? 140 : editField == "windyName" ? 20 : editField == "windyBody" ? 280 : editField == "amount" ? 12 : editField == "number" ? 10 : editField == "name" ? 32 : 320; if (Value.Length + value.Length <= limit) ValueSet(Value + value); }
+	private void Add(string value) { int limit = editField == "dialNumber" ? 11 : editField == "contactSearch" ? 32 : editField == "liveText" ? PhoneLive.MaxComment : editField == "windyName" ? 20 : editField == "windyBody" ? PhoneWindy.MaxText : editField == "amount" ? 12 : editField == "number" ? 10 : editField == "name" ? 32 : PhoneService.MaxText; if (Value.Length + value.Length <= limit) ValueSet(Value + value); }
 	/// <summary>
 	/// Full-width 540 by 75 button centred on x = 0 at height y.
 	/// </summary>
@@ -268,10 +268,10 @@ public sealed class PhoneApp
 		if (clock != now) { clock = now; dirty = true; }
 		// Both the call id and the state are part of the key, so a new call in the same state is
 		// still a transition.
-		string callState = mod.View.Call.Id + "/" + mod.View.Call.State;
-		if (callState != lastCall)
+		string callKey = mod.View.Call.Id + "/" + mod.View.Call.State;
+		if (callKey != lastCall)
 		{
-			lastCall = callState;
+			lastCall = callKey;
 			// Any non-idle change brings up the call page; back to idle leaves the call page for
 			// recent calls, and other pages are left as they are.
 			if (mod.View.Call.State != "Idle") Go("call");
@@ -294,8 +294,8 @@ public sealed class PhoneApp
 		mod.Media.PreviewPage = mod.ScreenUnlocked && page == "liveSetup";
 		// These two pages show values that change with no other redraw trigger (people nearby,
 		// recorder time and level), so they refresh every 0.5 s.
-		if ((page == "nearby" || page == "voiceRecord") && Time.realtimeSinceStartup >= nextMessagesUi)
-		{ nextMessagesUi = Time.realtimeSinceStartup + 0.5f; dirty = true; }
+		if ((page == "nearby" || page == "voiceRecord") && Time.realtimeSinceStartup >= nextTimedRedraw)
+		{ nextTimedRedraw = Time.realtimeSinceStartup + 0.5f; dirty = true; }
 		TickExperienceUi();
 		// The close is over once Access reports the bank locked.
 		if (bankClosing && !mod.Access.BankUnlocked) bankClosing = false;
@@ -533,10 +533,10 @@ public sealed class PhoneApp
 	/// Shared paging arrows: back stops at 0, and forward moves only if an item exists past the
 	/// next page, so with 12 items and 5 per page the offsets are 0, 5 and 10.
 	/// </summary>
-	private void Pages(int count, int amount)
+	private void Pages(int count, int pageSize)
 	{
-		surface.Button("◀", -180f, -355f, 120f, 55f, () => { offset = Math.Max(0, offset - amount); dirty = true; });
-		surface.Button("▶", 180f, -355f, 120f, 55f, () => { if (offset + amount < count) offset += amount; dirty = true; });
+		surface.Button("◀", -180f, -355f, 120f, 55f, () => { offset = Math.Max(0, offset - pageSize); dirty = true; });
+		surface.Button("▶", 180f, -355f, 120f, 55f, () => { if (offset + pageSize < count) offset += pageSize; dirty = true; });
 	}
 	/// <summary>
 	/// Draws the value being edited above a key grid built from the field type and the language.
@@ -706,12 +706,12 @@ public sealed class PhoneApp
 	/// Shows the contact's photo if its texture is loaded, otherwise the upper-case first letter of
 	/// the trimmed title ("  ab" gives "A"), or "?" for a blank title.
 	/// </summary>
-	private void ContactAvatar(PhoneContact contact, string title, float x, float y, float size, Color text)
+	private void ContactAvatar(PhoneContact contact, string title, float x, float y, float size, Color textColor)
 	{
 		Texture2D photo = contact == null || contact.Photo == "" ? null : mod.Media.PictureFor(contact.Photo);
 		surface.Panel(x, y, size, size, new Color(0.18f, 0.39f, 0.64f));
 		if (photo != null) surface.Picture(photo, x, y, size - 4f, size - 4f);
-		else surface.Label(string.IsNullOrWhiteSpace(title) ? "?" : title.Trim().Substring(0, 1).ToUpperInvariant(), x, y, size, size, size * 0.48f, text);
+		else surface.Label(string.IsNullOrWhiteSpace(title) ? "?" : title.Trim().Substring(0, 1).ToUpperInvariant(), x, y, size, size, size * 0.48f, textColor);
 	}
 	/// <summary>
 	/// Contact list: filtered by the search, sorted by name ignoring case, five per page.
@@ -799,11 +799,11 @@ public sealed class PhoneApp
 		// The recipient is edited as the 10-character "number" field.
 		surface.Button(PhoneService.Display(number) == "" ? T("Choisir le destinataire") : PhoneService.Display(number), 60f, 245f, 400f, 65f, () => Edit("number", "compose"), Navy);
 		surface.Panel(0f, 45f, 540f, 270f, Card);
-		surface.Label(body == "" ? T("Écris ton message…") : Short(body, 320), 0f, 45f, 500f, 235f, 25f, body == "" ? Muted : Ink, true);
+		surface.Label(body == "" ? T("Écris ton message…") : Short(body, PhoneService.MaxText), 0f, 45f, 500f, 235f, 25f, body == "" ? Muted : Ink, true);
 		surface.Button(T("Écrire / modifier"), 0f, -135f, 530f, 60f, () => Edit("body", "compose"), Navy);
 		// Sets the attach picker to fill this message, not a post draft.
 		surface.Button(attached == "" ? T("Joindre une photo") : T("Changer la photo jointe"), attached == "" ? 0 : -55, -220f, attached == "" ? 530 : 420, 60f, () => { attachDestination = "compose"; Go("attach"); }, Navy);
-		surface.MarkIcon("clip", attached == "" ? -225 : -225, -220f, 32f);
+		surface.MarkIcon("clip", -225, -220f, 32f);
 		if (attached != "") surface.Button(T("Retirer"), 225f, -220f, 100f, 60f, () => { attached = ""; Refresh(); }, ContactRed);
 		surface.Button(mod.Media.UploadBusy ? T("Envoi de la photo…") : T("Envoyer le message"), 0f, -325f, 530f, 80f, () => {
 			try
@@ -1081,11 +1081,11 @@ public sealed class PhoneApp
 		string active = mod.Live.Active?.Id ?? "";
 		// A newly active live opens the live page, and while casting it is forced back whenever
 		// the phone is not held.
-		if (unlocked && active != "" && (active != liveUiId || (mod.IsCasting && surface != null && !surface.IsHeld && page != "live")))
+		if (unlocked && active != "" && (active != lastLiveId || (mod.IsCasting && surface != null && !surface.IsHeld && page != "live")))
 			Go("live");
 		// When the live ends while its page is open, the list is shown.
-		if (active == "" && liveUiId != "" && page == "live") Go("liveList");
-		liveUiId = active;
+		if (active == "" && lastLiveId != "" && page == "live") Go("liveList");
+		lastLiveId = active;
 		if (banner != null && Time.realtimeSinceStartup >= banner.Until) { banner = null; dirty = true; }
 	}
 	/// <summary>
@@ -1329,7 +1329,7 @@ public sealed class PhoneApp
 		surface.Label(live.Viewers + T(" spectateurs   •   ") + live.Likes + " likes", 0f, 330f, 520f, 40f, 23f, Muted, true);
 		// The cast cannot be shown until the camera stream exists; a null stream shows the
 		// connecting text instead.
-		Texture stream = mod.Live.Casting ? (Texture)mod.Media.Camera.Live : mod.Media.RemoteLive;
+		Texture stream = mod.Live.Casting ? mod.Media.Camera.Live : mod.Media.RemoteLive;
 		surface.Panel(0f, 105f, 530f, 400f, Navy);
 		surface.Picture(stream, 0f, 105f, 520f, 390f, false);
 		if (stream == null) surface.Label(T("Connexion au direct…"), 0f, 105f, 490f, 90f, 28f, Color.white);
