@@ -366,20 +366,19 @@ public sealed class PhoneCamera : IDisposable
             // Without encoding, the frame stays only in the render target exposed by Preview or
             // Live; the finally block still clears Busy.
             if (!encode) { completed?.Invoke(null); yield break; }
-            var rt = target;
             var pixels = large ? largePixels : smallPixels;
             // RenderTexture.active is global state, so it is restored even when the pixel read
             // fails.
             var previous = RenderTexture.active;
             try
             {
-                RenderTexture.active = rt;
+                RenderTexture.active = target;
                 pixels.ReadPixels(new Rect(0, 0, large ? 640 : 320, large ? 480 : 240), 0, 0, false);
                 pixels.Apply(false, false);
             }
             finally { RenderTexture.active = previous; }
             byte[] bytes = null;
-            var cap = large ? 65536 : 16384;
+            var cap = large ? PhoneMediaRules.MaxPhoto : PhoneMediaRules.MaxFrame;
             // Tries falling JPEG qualities and keeps the first result within the cap (64 KiB for
             // large, 16 KiB for small); if even the lowest quality is too big, an error is thrown.
             foreach (var quality in large ? new[] { 70, 45, 25 } : new[] { 30, 20, 12 })

@@ -35,9 +35,9 @@ public sealed class PhoneCommandMessage : ModuleMessageHandler
 		{
 			LabFusion.Player.PlayerID? sender = LabFusion.Player.PlayerIDManager.GetPlayerID(message.Sender.Value);
 			if (sender == null || !sender.IsValid) return;
-			byte[] packet = message.ReadData<PhonePacket>().Payload;
-			if (packet == null || packet.Length > 8000) return;
-			PhoneCommand? command = JsonSerializer.Deserialize<PhoneCommand>(packet);
+			byte[] payload = message.ReadData<PhonePacket>().Payload;
+			if (payload == null || payload.Length > 8000) return;
+			PhoneCommand? command = JsonSerializer.Deserialize<PhoneCommand>(payload);
 			// The command is queued under the network sender's platform ID, not under any identity
 			// the JSON might carry.
 			if (command != null) PhoneMod.Instance?.Enqueue(sender.PlatformID, command);
@@ -52,12 +52,12 @@ public sealed class PhoneViewMessage : ModuleMessageHandler
 	protected override void OnHandleMessage(LabFusion.Network.ReceivedMessage message)
 	{
 		// Sender 0 is the only accepted source; messages from any other sender are ignored.
-		if (LabFusion.Network.NetworkInfo.IsHost || message.IsServerHandled || message.Sender != (byte)0 || message.Bytes.Length > 262144) return;
+		if (LabFusion.Network.NetworkInfo.IsHost || message.IsServerHandled || message.Sender != 0 || message.Bytes.Length > 262144) return;
 		try
 		{
-			byte[] packet = message.ReadData<PhonePacket>().Payload;
-			if (packet == null || packet.Length > 260000) return;
-			PhoneView? view = JsonSerializer.Deserialize<PhoneView>(packet);
+			byte[] payload = message.ReadData<PhonePacket>().Payload;
+			if (payload == null || payload.Length > 260000) return;
+			PhoneView? view = JsonSerializer.Deserialize<PhoneView>(payload);
 			// Views for another player, or with any other protocol number, are dropped. Malformed
 			// JSON is swallowed by the catch.
 			if (view != null && view.Player == LabFusion.Player.PlayerIDManager.LocalPlatformID && view.Protocol == 16)

@@ -385,8 +385,8 @@ public static class PhoneLanguage
         // The patterns are anchored with ^ and $, so only a whole status line matches; a sentence
         // that merely contains this text stays French. Example: "Numéro partagé avec 3 joueur(s)."
         // becomes "Number shared with 3 player(s).", with the captured count copied as-is.
-        Match sms = Regex.Match(text, @"^Numéro partagé avec ([0-9]+) joueur\(s\)\.$");
-        if (sms.Success) return "Number shared with " + sms.Groups[1].Value + " player(s).";
+        Match shared = Regex.Match(text, @"^Numéro partagé avec ([0-9]+) joueur\(s\)\.$");
+        if (shared.Success) return "Number shared with " + shared.Groups[1].Value + " player(s).";
         // The amount must be unbroken ASCII digits followed by " $.". "Virement effectué : 250 $."
         // gives "Transfer completed: 250 $.". An amount with a thousands separator or a decimal
         // part, or a different kind of space around the colon, does not match and stays French.

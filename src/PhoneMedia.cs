@@ -385,9 +385,9 @@ public sealed class PhoneMedia : IDisposable
         budgets.TryGetValue(actor,out var budget);if(now-budget.Window>=1)budget=(now,0);
         if(++budget.Count>900)return;budgets[actor]=budget;
         if(c.Kind=="voiceUpload")mod.UploadOwner(actor,c);
-        ulong active=0;
+        ulong callPeer=0;
         if(c.Kind=="live"&&mod.LiveTargets(actor,c.Call).Length==0)return;
-        if(c.Kind=="video"&&!mod.MediaVideoRoute(actor,c.Call,out active))return;
+        if(c.Kind=="video"&&!mod.MediaVideoRoute(actor,c.Call,out callPeer))return;
         // Stale frames are dropped before assembly to avoid rebuilding frames that would be
         // discarded anyway.
         if(PhoneMediaRules.Stream(c.Kind)&&frames.TryGetValue(actor,out var frame)&&frame.Call==c.Call&&c.Frame<=frame.Frame)return;
@@ -405,11 +405,11 @@ public sealed class PhoneMedia : IDisposable
         }
         // Besides ordering, frames from one actor are forwarded at most once per 35 ms, about 28
         // per second.
-        if(frames.TryGetValue(actor,out var last2)&&last2.Call==c.Call&&(c.Frame<=last2.Frame||now-last2.At<.035f))return;
+        if(frames.TryGetValue(actor,out var lastForwarded)&&lastForwarded.Call==c.Call&&(c.Frame<=lastForwarded.Frame||now-lastForwarded.At<.035f))return;
         frames[actor]=(c.Call,c.Frame,now);
         // Each live frame is re-split once for each current viewer, under the server session.
         if(c.Kind=="live"){foreach(var viewer in mod.LiveTargets(actor,c.Call)){var peer=PlayerIDManager.GetPlayerID(viewer);if(peer!=null&&peer.IsValid)Queue(peer.SmallID,PhoneMediaRules.Split(mod.ServerSession,c.Id,"live",complete,c.Call,c.Frame));}return;}
-        var other=PlayerIDManager.GetPlayerID(active);if(other==null||!other.IsValid)return;
+        var other=PlayerIDManager.GetPlayerID(callPeer);if(other==null||!other.IsValid)return;
         Queue(other.SmallID,PhoneMediaRules.Split(mod.ServerSession,c.Id,"video",complete,c.Call,c.Frame));
     }
     private void ReceiveLocal(PhoneMediaChunk c,float now)
@@ -436,9 +436,9 @@ public sealed class PhoneMedia : IDisposable
             RemoteLive=texture;receivedLive=c.Frame;liveAt=now;if(fresh)mod.RefreshApp();return;
         }
         // The same reuse and ordering as live, for the call peer's video.
-        if(c.Frame<=receivedFrame)return;var previous=RemoteVideo;bool created=previous==null;if(created)previous=new(2,2,TextureFormat.RGB24,false);
-        if(!ImageConversion.LoadImage(previous,complete,false)){if(created)UnityEngine.Object.Destroy(previous);return;}
-        RemoteVideo=previous;receivedFrame=c.Frame;remoteAt=now;remoteCall=c.Call;if(created)mod.RefreshApp();
+        if(c.Frame<=receivedFrame)return;var videoTexture=RemoteVideo;bool created=videoTexture==null;if(created)videoTexture=new(2,2,TextureFormat.RGB24,false);
+        if(!ImageConversion.LoadImage(videoTexture,complete,false)){if(created)UnityEngine.Object.Destroy(videoTexture);return;}
+        RemoteVideo=videoTexture;receivedFrame=c.Frame;remoteAt=now;remoteCall=c.Call;if(created)mod.RefreshApp();
     }
     private void ClearRemote(){if(RemoteVideo!=null){UnityEngine.Object.Destroy(RemoteVideo);RemoteVideo=null;mod.RefreshApp();}remoteCall="";}
     private void ClearLive(){if(RemoteLive!=null){UnityEngine.Object.Destroy(RemoteLive);RemoteLive=null;mod.RefreshApp();}}

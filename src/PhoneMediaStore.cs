@@ -154,16 +154,16 @@ public sealed class PhoneMediaStore
     public void Save(string id, ulong owner, byte[] bytes)
     {
         if (!PhoneMediaRules.Jpeg(bytes, 640, 480)) throw new InvalidOperationException("Photo invalide.");
-        string photo = PathFor(id, ".jpg"), info = PathFor(id, ".owner");
-        if (File.Exists(info))
+        string photo = PathFor(id, ".jpg"), ownerFile = PathFor(id, ".owner");
+        if (File.Exists(ownerFile))
         {
-            string current = File.ReadAllText(info);
+            string current = File.ReadAllText(ownerFile);
             if (owner != 0 && current != Text(0) && current != Text(owner)) throw new InvalidOperationException("Photo déjà attribuée.");
         }
         else if (Directory.GetFiles(folder, "*.jpg").Length >= limit) throw new InvalidOperationException("Stockage des photos plein.");
         File.WriteAllBytes(photo + ".tmp", bytes);
         File.Move(photo + ".tmp", photo, true);
-        if (owner != 0 || !File.Exists(info)) File.WriteAllText(info, Text(owner));
+        if (owner != 0 || !File.Exists(ownerFile)) File.WriteAllText(ownerFile, Text(owner));
     }
 
     /// <summary>Throws an IOException when the photo is not on disk.</summary>

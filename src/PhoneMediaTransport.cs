@@ -39,9 +39,9 @@ public sealed class PhoneMediaToHost : ModuleMessageHandler
         {
             var sender = LabFusion.Player.PlayerIDManager.GetPlayerID(message.Sender.Value);
             if (sender == null || !sender.IsValid) return;
-            byte[] packet = message.ReadData<PhonePacket>().Payload;
-            if (packet == null || packet.Length > 20000) return;
-            var chunk = JsonSerializer.Deserialize<PhoneMediaChunk>(packet);
+            byte[] payload = message.ReadData<PhonePacket>().Payload;
+            if (payload == null || payload.Length > 20000) return;
+            var chunk = JsonSerializer.Deserialize<PhoneMediaChunk>(payload);
             if (chunk != null) PhoneMod.Instance?.Media?.Enqueue(sender.PlatformID, chunk, true);
         }
         catch (Exception) { }
@@ -53,12 +53,12 @@ public sealed class PhoneMediaToClient : ModuleMessageHandler
     public override ExpectedReceiverType ExpectedReceiver => ExpectedReceiverType.ClientsOnly;
     protected override void OnHandleMessage(ReceivedMessage message)
     {
-        if (NetworkInfo.IsHost || message.IsServerHandled || message.Sender != (byte)0 || message.Bytes.Length > 20480) return;
+        if (NetworkInfo.IsHost || message.IsServerHandled || message.Sender != 0 || message.Bytes.Length > 20480) return;
         try
         {
-            byte[] packet = message.ReadData<PhonePacket>().Payload;
-            if (packet == null || packet.Length > 20000) return;
-            var chunk = JsonSerializer.Deserialize<PhoneMediaChunk>(packet);
+            byte[] payload = message.ReadData<PhonePacket>().Payload;
+            if (payload == null || payload.Length > 20000) return;
+            var chunk = JsonSerializer.Deserialize<PhoneMediaChunk>(payload);
             if (chunk != null) PhoneMod.Instance?.Media?.Enqueue(0, chunk, false);
         }
         catch (Exception) { }
@@ -82,12 +82,12 @@ public sealed class PhoneWindyMessage : ModuleMessageHandler
     public override ExpectedReceiverType ExpectedReceiver => ExpectedReceiverType.ClientsOnly;
     protected override void OnHandleMessage(ReceivedMessage message)
     {
-        if (NetworkInfo.IsHost || message.IsServerHandled || message.Sender != (byte)0 || message.Bytes.Length > 16384) return;
+        if (NetworkInfo.IsHost || message.IsServerHandled || message.Sender != 0 || message.Bytes.Length > 16384) return;
         try
         {
-            byte[] packet = message.ReadData<PhonePacket>().Payload;
-            if (packet == null || packet.Length > 16000) return;
-            var view = JsonSerializer.Deserialize<WindyView>(packet);
+            byte[] payload = message.ReadData<PhonePacket>().Payload;
+            if (payload == null || payload.Length > 16000) return;
+            var view = JsonSerializer.Deserialize<WindyView>(payload);
             if (view != null && view.Player == LabFusion.Player.PlayerIDManager.LocalPlatformID) PhoneMod.Instance?.EnqueueWindy(view);
         }
         catch (Exception) { }

@@ -125,7 +125,7 @@ public sealed class PhoneService
         {
             // Stored numbers must already be in normalized form and start with "06". The list
             // limits match MaxContacts, MaxMessages and the nonce history of 128.
-            if (Normalize(a.Number) != a.Number || !a.Number.StartsWith("06") || a.Contacts == null || a.Messages == null || a.RecentCommands == null || a.Contacts.Count > 100 || a.Messages.Count > 100 || a.RecentCommands.Count > 128)
+            if (Normalize(a.Number) != a.Number || !a.Number.StartsWith("06") || a.Contacts == null || a.Messages == null || a.RecentCommands == null || a.Contacts.Count > MaxContacts || a.Messages.Count > MaxMessages || a.RecentCommands.Count > 128)
                 throw new InvalidDataException("Compte téléphone invalide.");
             if (a.Wallpaper == null || (a.Wallpaper != "" && !Guid.TryParseExact(a.Wallpaper, "N", out _))) throw new InvalidDataException("Fond d’écran invalide.");
             // An empty call number is allowed only on an incoming masked call, which is exactly
@@ -146,7 +146,7 @@ public sealed class PhoneService
             // A message must involve this account as sender or recipient and carry text, a photo
             // or a voice clip. A voice clip needs a GUID and a length of 1–15 seconds.
             foreach (var m in a.Messages)
-                if (m == null || (m.Voice != "" && (!Guid.TryParseExact(m.Voice ?? "", "N", out _) || m.VoiceSeconds < 1 || m.VoiceSeconds > 15)) || !Guid.TryParseExact(m.Id, "N", out _) || Normalize(m.From) != m.From || Normalize(m.To) != m.To ||
+                if (m == null || (m.Voice != "" && (!Guid.TryParseExact(m.Voice ?? "", "N", out _) || m.VoiceSeconds < 1 || m.VoiceSeconds > PhoneVoiceNoteRules.Seconds)) || !Guid.TryParseExact(m.Id, "N", out _) || Normalize(m.From) != m.From || Normalize(m.To) != m.To ||
                     (m.From != a.Number && m.To != a.Number) || (string.IsNullOrWhiteSpace(m.Text) && string.IsNullOrEmpty(m.Photo) && string.IsNullOrEmpty(m.Voice)) || m.Text.Length > MaxText || (!string.IsNullOrEmpty(m.Photo) && !Guid.TryParseExact(m.Photo, "N", out _)))
                     throw new InvalidDataException("Message invalide.");
             if (a.Messages.Select(m => m.Id).Distinct().Count() != a.Messages.Count) throw new InvalidDataException("Messages dupliqués.");
@@ -220,9 +220,9 @@ public sealed class PhoneService
                     if (target == null) throw new InvalidOperationException("Enregistrer le contact avant de choisir sa photo.");
                     // An empty photo clears the contact picture. Any other value must be a photo
                     // in this account's gallery.
-                    string photo_ = command.Photo ?? ""; if (photo_ != "" && (!Guid.TryParseExact(photo_, "N", out _) || !account.Gallery.Contains(photo_)))
+                    string photo = command.Photo ?? ""; if (photo != "" && (!Guid.TryParseExact(photo, "N", out _) || !account.Gallery.Contains(photo)))
                         throw new InvalidOperationException("Choisir une photo de la Galerie de ce téléphone.");
-                    target.Photo = photo_; change.Notice = photo_ == "" ? "Photo du contact retirée." : "Photo du contact enregistrée."; break;
+                    target.Photo = photo; change.Notice = photo == "" ? "Photo du contact retirée." : "Photo du contact enregistrée."; break;
                 case "deleteContact":
                     // Removing a number that is not in the contacts still succeeds.
                     account.Contacts.RemoveAll(c => c.Number == number); change.Notice = "Contact supprimé."; break;
@@ -235,12 +235,12 @@ public sealed class PhoneService
                     if (!numbers.TryGetValue(number, out var recipient)) throw new InvalidOperationException("Ce numéro n'est pas attribué sur ce serveur.");
                     if (!string.IsNullOrEmpty(command.Photo) && !Guid.TryParseExact(command.Photo, "N", out _)) throw new InvalidOperationException("Pièce jointe invalide.");
                     if (!string.IsNullOrEmpty(command.Voice) && !string.IsNullOrEmpty(command.Photo)) throw new InvalidOperationException("Choisir une photo ou un vocal.");
-                    if (!string.IsNullOrEmpty(command.Voice) && (!Guid.TryParseExact(command.Voice, "N", out _) || command.VoiceSeconds < 1 || command.VoiceSeconds > 15)) throw new InvalidOperationException("Vocal invalide.");
+                    if (!string.IsNullOrEmpty(command.Voice) && (!Guid.TryParseExact(command.Voice, "N", out _) || command.VoiceSeconds < 1 || command.VoiceSeconds > PhoneVoiceNoteRules.Seconds)) throw new InvalidOperationException("Vocal invalide.");
                     // Both copies share one id. The sender's copy is stored as read and the
                     // recipient's as unread, and Recipient tells the caller whom to notify.
-                    var guid = Guid.NewGuid().ToString("N");
-                    AddMessage(account, new PhoneSms { Id = guid, From = account.Number, To = number, Text = text, Photo = command.Photo ?? "", Voice = command.Voice ?? "", VoiceSeconds = command.VoiceSeconds, Utc = utc.ToUniversalTime(), Read = true });
-                    AddMessage(recipient, new PhoneSms { Id = guid, From = account.Number, To = number, Text = text, Photo = command.Photo ?? "", Voice = command.Voice ?? "", VoiceSeconds = command.VoiceSeconds, Utc = utc.ToUniversalTime() });
+                    var messageId = Guid.NewGuid().ToString("N");
+                    AddMessage(account, new PhoneSms { Id = messageId, From = account.Number, To = number, Text = text, Photo = command.Photo ?? "", Voice = command.Voice ?? "", VoiceSeconds = command.VoiceSeconds, Utc = utc.ToUniversalTime(), Read = true });
+                    AddMessage(recipient, new PhoneSms { Id = messageId, From = account.Number, To = number, Text = text, Photo = command.Photo ?? "", Voice = command.Voice ?? "", VoiceSeconds = command.VoiceSeconds, Utc = utc.ToUniversalTime() });
                     change.Recipient = recipient.Player; change.Notice = "SMS enregistré et envoyé."; break;
                 case "read":
                     // Marks as read only messages received from that number, and sets an empty

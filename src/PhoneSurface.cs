@@ -337,9 +337,9 @@ public sealed class PhoneSurface : IDisposable
 		Image image = buttonObject.AddComponent<Image>();
 		image.sprite = roundedSprite; image.type = Image.Type.Sliced; image.color = tint ?? new Color(0.12f, 0.17f, 0.28f, 1.0f);
 		image.raycastTarget = false;
-		UnityEngine.UI.Button sameFrameQuad = buttonObject.AddComponent<UnityEngine.UI.Button>();
-		sameFrameQuad.targetGraphic = image;
-		UIMachineUtilities.AddClickEvent(sameFrameQuad, click);
+		UnityEngine.UI.Button button = buttonObject.AddComponent<UnityEngine.UI.Button>();
+		button.targetGraphic = image;
+		UIMachineUtilities.AddClickEvent(button, click);
 
 		GameObject labelObject = new GameObject("Label") { layer = 5 };
 		RectTransform labelRect = labelObject.AddComponent<RectTransform>(); labelRect.SetParent(buttonObject.transform, false);
@@ -349,11 +349,11 @@ public sealed class PhoneSurface : IDisposable
 		label.font = TMP_Settings.defaultFontAsset; label.text = text; label.fontSize = height < 65.0f ? 24 : 28; label.color = Color.white;
 		label.richText = false; label.alignment = TextAlignmentOptions.Center; label.raycastTarget = false;
 
-		GameObject collider = new GameObject("HIT") { layer = 5 }; collider.transform.SetParent(buttonObject.transform, false);
+		GameObject hitObject = new GameObject("HIT") { layer = 5 }; hitObject.transform.SetParent(buttonObject.transform, false);
 		// The collider is sized in canvas units and is scaled by the canvas. Centred at z=-6 with
 		// depth 12, it spans from the canvas plane out 12 units on the viewer's side.
-		BoxCollider box = collider.AddComponent<BoxCollider>(); box.size = new Vector3(width, height, 12.0f); box.center = new Vector3(0, 0, -6.0f); box.isTrigger = true;
-		collider.AddComponent<FusionUITrigger>().button = sameFrameQuad;
+		BoxCollider box = hitObject.AddComponent<BoxCollider>(); box.size = new Vector3(width, height, 12.0f); box.center = new Vector3(0, 0, -6.0f); box.isTrigger = true;
+		hitObject.AddComponent<FusionUITrigger>().button = button;
 	}
 
 	/// <summary>
