@@ -117,11 +117,11 @@ public sealed class PhoneAmbientCapture
 
     private bool Ready(PhoneMod mod)
     {
-        var now = Scope(mod);
+        var current = Scope(mod);
         // Both Receive and Mix call this, so whichever runs first after a scope change clears the
         // buffer.
-        if (now != scope) { scope = now; buffer.Clear(); }
-        return now != "" && !VoiceInfo.IsDeafened;
+        if (current != scope) { scope = current; buffer.Clear(); }
+        return current != "" && !VoiceInfo.IsDeafened;
     }
 
     public void Receive(PhoneMod mod, UnityVoiceSpeaker speaker, byte[] data)

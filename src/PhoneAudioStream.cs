@@ -158,10 +158,10 @@ public sealed class PhoneAudioPlayer : IDisposable
     {
         // Each frame is 10 ms of samples. At 48000 Hz, 3 missing frames become 1440 samples; the
         // count is clamped to between 0 and 20 frames.
-        var fixedPcm = continuity.Fill(Math.Clamp(frames, 0, 20) * AudioInfo.OutputSampleRate / 100);
-        var processed = new short[fixedPcm.Length];
-        for (var i = 0; i < fixedPcm.Length; i++)
-            processed[i] = (short)(PhoneVoiceContinuity.Limit(filter.Process(fixedPcm[i] / 32768.0f)) * 32767.0f);
+        var filler = continuity.Fill(Math.Clamp(frames, 0, 20) * AudioInfo.OutputSampleRate / 100);
+        var processed = new short[filler.Length];
+        for (var i = 0; i < filler.Length; i++)
+            processed[i] = (short)(PhoneVoiceContinuity.Limit(filter.Process(filler[i] / 32768.0f)) * 32767.0f);
         buffer.Push(processed, lastVolume);
     }
 

@@ -97,10 +97,10 @@ public sealed class PhoneDevices
         var warehouse = AssetWarehouse.Instance; if (warehouse == null) return;
         // A missing crate stores an error entry, so later calls stop at the check above.
         if (cachedSpawnable == null || cachedBarcode != config.Barcode) { var crate = new SpawnableCrateReference(config.Barcode); if (!crate.TryGetCrate(out _)) { devices[player.PlatformID] = new Device { Error = "Pallet Phone absent : l'installer puis recréer le téléphone." }; return; } cachedBarcode = config.Barcode; cachedSpawnable = new() { crateRef = crate }; }
-        var r = devices[player.PlatformID] = new Device { Pending = true, Started = Time.realtimeSinceStartup, Barcode = config.Barcode };
+        var entry = devices[player.PlatformID] = new Device { Pending = true, Started = Time.realtimeSinceStartup, Barcode = config.Barcode };
         // Captured so the callback can detect a Reset or a token bump that happened while it
         // waited.
-        int epoch = generation, token = r.Token;
+        int epoch = generation, token = entry.Token;
         var head = remote.RigRefs.Head;
         // For example, a head at (0, 1.6, 0) facing +z gives (0, 1.25, 0.45).
         Vector3 spawnPosition = head.position + head.forward * .45f + Vector3.down * .35f;
@@ -108,10 +108,10 @@ public sealed class PhoneDevices
         NetworkAssetSpawner.Spawn(new() { Spawnable = cachedSpawnable, Position = spawnPosition, Rotation = Quaternion.Euler(0, spawnYaw, 0), SpawnEffect = false, SpawnSource=EntitySource.Mod, SpawnCallback = info =>
         {
             // Keeps the result only if this exact entry is still current.
-            if (!(generation == epoch && token == r.Token && devices.TryGetValue(player.PlatformID, out Device current) && current == r)) { Despawn(info.Entity); return; }
-            r.Pending = false; r.Entity = info.Entity; r.Object = info.Spawned;
-            if (info.Entity != null && info.Spawned != null) Park(r, spawnPosition, spawnYaw, player.PlatformID);
-            if (info.Entity == null || info.Spawned == null) r.Error = "Échec du spawn : recréer le téléphone.";
+            if (!(generation == epoch && token == entry.Token && devices.TryGetValue(player.PlatformID, out Device current) && current == entry)) { Despawn(info.Entity); return; }
+            entry.Pending = false; entry.Entity = info.Entity; entry.Object = info.Spawned;
+            if (info.Entity != null && info.Spawned != null) Park(entry, spawnPosition, spawnYaw, player.PlatformID);
+            if (info.Entity == null || info.Spawned == null) entry.Error = "Échec du spawn : recréer le téléphone.";
         } });
     }
     /// <summary>

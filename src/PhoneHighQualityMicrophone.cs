@@ -22,7 +22,7 @@ public sealed class PhoneHighQualityMicrophone
     /// the source as missing.
     /// </summary>
     private static readonly FieldInfo clipField = typeof(UnityVoiceReceiver).GetField("_voiceClip", BindingFlags.Instance | BindingFlags.NonPublic);
-    private AudioClip clip; private string session = ""; private int cursor; private float last, warning; private PhoneStreamEncoder encoder = new();
+    private AudioClip clip; private string session = ""; private int cursor; private float last, nextWarning; private PhoneStreamEncoder encoder = new();
     public void Tick(string id, System.Action<byte[]> send, System.Action<string> warn, System.Func<short[], int, short[]> mix)
     {
         // A new session id drops the clip and encoder and restarts the timer behind the 2-second
@@ -56,9 +56,9 @@ public sealed class PhoneHighQualityMicrophone
             var mixed = mix(PhoneMicrophoneRules.Mono(samples, source.channels), source.frequency);
             encoder.Push(mixed, source.frequency, send);
         } catch (System.Exception error) {
-            // warning holds the earliest time another message may be shown, while state still
+            // nextWarning holds the earliest time another message may be shown, while state still
             // resets on every failure.
-            if (Time.realtimeSinceStartup >= warning) { warning = Time.realtimeSinceStartup + 5; warn(error.Message); }
+            if (Time.realtimeSinceStartup >= nextWarning) { nextWarning = Time.realtimeSinceStartup + 5; warn(error.Message); }
             clip = null; encoder = new PhoneStreamEncoder();
         }
     }

@@ -67,11 +67,11 @@ public sealed class WindyLiveVoiceHost : ModuleMessageHandler
         if (!NetworkInfo.IsHost || !m.IsServerHandled || m.Sender is null || m.Bytes.Length > 50000) return;
         try
         {
-            // The sender comes from the connection. The ID-shaped field the packet carries, read
-            // into clip, is ignored on this path.
+            // The sender comes from the connection. The ID-shaped field the packet carries is ignored
+            // on this path.
             var sender = PlayerIDManager.GetPlayerID(m.Sender.Value);
             var pkt = m.ReadData<PhoneVoicePacket>();
-            if (sender is not null && sender.IsValid && pkt.Read(out string token, out ulong clip, out uint seq, out byte[] pcm))
+            if (sender is not null && sender.IsValid && pkt.Read(out string token, out ulong _, out uint seq, out byte[] pcm))
                 PhoneMod.Instance?.EnqueueLiveVoice(sender.PlatformID, token, seq, pcm, true);
         }
         catch (Exception) { }

@@ -23,9 +23,9 @@ public static class PhoneNearbyTransport
         }
     }
 
-    public static void Notice(PhoneNotice packet, byte target) =>
+    public static void Notice(PhoneNotice notice, byte target) =>
         MessageRelay.RelayModule<PhoneNoticeMessage, PhonePacket>(
-            PhonePacket.From(packet),
+            PhonePacket.From(notice),
             new MessageRoute(target, NetworkChannel.Reliable));
 
     /// <summary>

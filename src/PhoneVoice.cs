@@ -47,7 +47,7 @@ public sealed class PhoneVoice : IDisposable
     /// <summary>
     /// Speakerphone nodes keyed by "call/actor", limited to 32 entries.
     /// </summary>
-    private readonly Dictionary<string, Broadcast> broadcasts = new();
+    private readonly Dictionary<string, Broadcast> speakers = new();
     private readonly Action<string> warn;
 
     public static bool CanListen => VoiceInfo.VoiceManager is UnityVoiceManager
@@ -145,12 +145,12 @@ public sealed class PhoneVoice : IDisposable
         // running.
         var capture = mod.CallActive ? mod.View.Call.Id : (mod.IsCasting ? mod.Live.Active.Id : "");
         // A call needs its phone mic unmuted, while casting ignores CallMicMuted.
-        bool speakCall = capture != "" && Ready && !VoiceInfo.IsMuted
+        bool speak = capture != "" && Ready && !VoiceInfo.IsMuted
             && (!mod.CallActive || !mod.CallMicMuted);
         // Passing an empty id stops capture. Each sequence counter resets when the id changes, so
         // the first frame sent for a call or broadcast is numbered 1. Captured PCM is also mixed
         // into the ambient path.
-        highQuality.Tick(speakCall ? capture : "", bytes =>
+        highQuality.Tick(speak ? capture : "", bytes =>
         {
             if (mod.CallActive)
             {
@@ -236,9 +236,9 @@ public sealed class PhoneVoice : IDisposable
         // A new node is created per call and speaker until 32 exist; after that, new keys are
         // dropped.
         var key = call + "/" + actor;
-        if (!broadcasts.TryGetValue(key, out var item))
+        if (!speakers.TryGetValue(key, out var item))
         {
-            if (broadcasts.Count >= 32) return;
+            if (speakers.Count >= 32) return;
             var node = new PhoneAudioPlayer();
             node.gameObject.name = "RP_PhoneSpeaker";
             // Full 3D with linear rolloff ending at 2 m, the same radius used for acceptance.
@@ -247,7 +247,7 @@ public sealed class PhoneVoice : IDisposable
             node.AudioSource.maxDistance = 2f;
             node.AudioSource.rolloffMode = AudioRolloffMode.Linear;
             node.AudioSource.dopplerLevel = 0;
-            broadcasts[key] = item = new Broadcast { Source = node, Device = device };
+            speakers[key] = item = new Broadcast { Source = node, Device = device };
         }
         item.Sequence = seq;
         item.Last = Time.realtimeSinceStartup;
@@ -260,7 +260,7 @@ public sealed class PhoneVoice : IDisposable
     {
         // Iterates a snapshot because Drop removes entries. A node is dropped when listening
         // stops, its device is gone or out of range, or it has been silent for over 2 seconds.
-        foreach (var pair in broadcasts.ToArray())
+        foreach (var pair in speakers.ToArray())
         {
             var item = pair.Value;
             var source = PhoneDevices.Resolve(item.Device);
@@ -275,9 +275,9 @@ public sealed class PhoneVoice : IDisposable
 
     private void Drop(string key)
     {
-        var item = broadcasts[key];
+        var item = speakers[key];
         item.Source.Dispose();
-        broadcasts.Remove(key);
+        speakers.Remove(key);
     }
 
     private void StopEarpiece()
@@ -296,7 +296,7 @@ public sealed class PhoneVoice : IDisposable
         sequence = received = 0;
         if (ringtone != null) ringtone.Stop();
         if (ringObject != null) UnityEngine.Object.Destroy(ringObject);
-        foreach (var key in broadcasts.Keys.ToArray()) Drop(key);
+        foreach (var key in speakers.Keys.ToArray()) Drop(key);
         ringtone = null; ringObject = null;
     }
 

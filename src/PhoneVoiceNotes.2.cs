@@ -21,7 +21,7 @@ public sealed class PhoneVoiceNotes : IDisposable {
  /// The Unity microphone clip is read by reflection from the receiver's private field; if that
  /// field is absent this is null and Start refuses to record.
  /// </summary>
- static readonly FieldInfo microphoneClip=typeof(UnityVoiceReceiver).GetField("_voiceClip",BindingFlags.Instance|BindingFlags.NonPublic);
+ static readonly FieldInfo clipField=typeof(UnityVoiceReceiver).GetField("_voiceClip",BindingFlags.Instance|BindingFlags.NonPublic);
  /// <summary>
  /// uploads and fetches hold, per actor, the realtime of the last accepted new upload or fetch, for
  /// the two-second wait.
@@ -42,15 +42,15 @@ public sealed class PhoneVoiceNotes : IDisposable {
  public bool Recording=>recorder!=null;
  public bool Draft=>draft!=null;
  public bool Sending=>upload!="";
- public float Elapsed=>Recording?Math.Min(15f,Time.realtimeSinceStartup-started):PhoneVoiceNoteRules.Duration(draft!);
+ public float Elapsed=>Recording?Math.Min(PhoneVoiceNoteRules.Seconds,Time.realtimeSinceStartup-started):PhoneVoiceNoteRules.Duration(draft!);
  byte[]?draft;GameObject?go;AudioSource?source;AudioClip?clip;
  public PhoneVoiceNotes(PhoneMod mod,string dir){this.mod=mod;local=new(Path.Combine(dir,"voice-cache"),2000,2000);server=new(Path.Combine(dir,"server-voice"),100,1000);}
  public void Start(){
-  if(!(mod.ScreenUnlocked&&PhoneVoice.Ready&&!VoiceInfo.IsMuted&&microphoneClip!=null)||VoiceInfo.VoiceManager.GetReceiver()==null)throw new InvalidOperationException("Activer le micro Fusion et déverrouiller le téléphone.");
+  if(!(mod.ScreenUnlocked&&PhoneVoice.Ready&&!VoiceInfo.IsMuted&&clipField!=null)||VoiceInfo.VoiceManager.GetReceiver()==null)throw new InvalidOperationException("Activer le micro Fusion et déverrouiller le téléphone.");
   if(mod.CallActive||mod.View.Call.State!="Idle"||mod.IsCasting||mod.IsWatching||Sending)throw new InvalidOperationException("Quitter l’appel ou le live avant d’enregistrer.");
   // Stopping playback first also abandons any pending download. The 48000 recorder is provisional:
   // ReadMicrophone replaces it once the real clip rate is known.
-  StopPlayback();draft=null;owner=mod.ScreenOwner;device=mod.ScreenDevice;access=mod.Access.Token;recorder=new(48000);
+  StopPlayback();draft=null;owner=mod.ScreenOwner;device=mod.ScreenDevice;access=mod.Access.Token;recorder=new(PhoneVoiceNoteRules.HighRate);
   inputClip=null;capturedSamples=0;MicrophoneStatus="Démarrage du micro…";InputLevel=0;
   // Priming sets the read cursor to the current write position, so audio captured before the press
   // is not included.
@@ -61,8 +61,8 @@ public sealed class PhoneVoiceNotes : IDisposable {
  void ReadMicrophone(bool primeBacklog=false){
   if(!Recording||!Scope)return;
   if(VoiceInfo.IsMuted)throw new InvalidOperationException("Activer le micro Fusion avant d’enregistrer.");
-  var rx=VoiceInfo.VoiceManager?.GetReceiver();
-  var mic=rx==null?null:microphoneClip?.GetValue(rx) as AudioClip;
+  var receiver=VoiceInfo.VoiceManager?.GetReceiver();
+  var mic=receiver==null?null:clipField?.GetValue(receiver) as AudioClip;
   // The clip and the capture may take a moment to appear, so a null clip or idle capture is
   // tolerated for two seconds after Start before it fails; until then the next Tick tries again.
   if(mic==null){if(Time.realtimeSinceStartup-started>2)throw new InvalidOperationException("Fusion n’a pas ouvert le micro. Vérifier le périphérique sélectionné.");return;}
@@ -75,7 +75,7 @@ public sealed class PhoneVoiceNotes : IDisposable {
   // rate not above the clip's rate. For example, 44100 Hz gives 32000 and 22050 gives 16000.
   // Anything the old recorder held is discarded.
   if(primeBacklog||inputClip!=mic){
-   recorder=new(mic.frequency>=48000?48000:mic.frequency>=32000?32000:mic.frequency>=16000?16000:8000);
+   recorder=new(mic.frequency>=PhoneVoiceNoteRules.HighRate?PhoneVoiceNoteRules.HighRate:mic.frequency>=32000?32000:mic.frequency>=16000?16000:8000);
    inputClip=mic;inputCursor=position;lastInput=Time.realtimeSinceStartup;
    return;
   }
@@ -143,7 +143,7 @@ public sealed class PhoneVoiceNotes : IDisposable {
  /// <summary>
  /// Rounds up to whole seconds, so 3.2 s becomes 4.
  /// </summary>
- public int Duration(ulong o,string id){if(!server.Owns(o,id))throw new InvalidOperationException("Vocal indisponible pour cet expéditeur.");return(int)Math.Ceiling(PhoneVoiceNoteRules.Duration(server.Read(id)));}
+ public int Duration(ulong owner,string id){if(!server.Owns(owner,id))throw new InvalidOperationException("Vocal indisponible pour cet expéditeur.");return(int)Math.Ceiling(PhoneVoiceNoteRules.Duration(server.Read(id)));}
  public void Fetch(ulong actor,string id){
   if(fetches.TryGetValue(actor,out var at)&&Time.realtimeSinceStartup-at<2)throw new InvalidOperationException("Attendre le chargement du vocal.");
   // The stamp is taken before the access check, so refused requests also count toward the
@@ -180,15 +180,15 @@ public sealed class PhoneVoiceNotes : IDisposable {
  public void Preview(){if(Scope&&draft!=null){StopPlayback();Play(draft);}}
  void Play(byte[] bytes){
   if(!mod.ScreenUnlocked)throw new InvalidOperationException("Déverrouiller le téléphone.");
-  var s=PhoneVoiceNoteRules.Decode(bytes);StopPlayback();
+  var samples=PhoneVoiceNoteRules.Decode(bytes);StopPlayback();
   // Each playback uses a fresh object with a non-spatial source and no doppler or reverb, so the
   // note sounds the same wherever the player stands.
   if(go)UnityEngine.Object.Destroy(go);go=new GameObject("RP_VoiceMessagePlayback");source=go.AddComponent<AudioSource>();
   source.spatialBlend=0;source.dopplerLevel=0;source.playOnAwake=false;source.loop=false;
   source.bypassReverbZones=true;source.reverbZoneMix=0;
   // The clip is mono, at the rate stored in the note bytes.
-  clip=AudioClip.Create("WindyPhone_VoiceNote",s.Length,1,PhoneVoiceNoteRules.SampleRate(bytes),false);
-  clip.SetData(s,0);source.clip=clip;source.volume=.9f;source.Play();
+  clip=AudioClip.Create("WindyPhone_VoiceNote",samples.Length,1,PhoneVoiceNoteRules.SampleRate(bytes),false);
+  clip.SetData(samples,0);source.clip=clip;source.volume=.9f;source.Play();
  }
  public void StopPlayback(){
   PlayingId="";pending="";
@@ -213,7 +213,7 @@ public sealed class PhoneVoiceNotes : IDisposable {
   if((Recording||Draft||Sending)&&!Scope){Clear();return;}
   if(Recording){
    // Recording stops at 15 seconds, the same cap Elapsed applies.
-   try{ReadMicrophone();if(Time.realtimeSinceStartup-started>=15f)Stop();}
+   try{ReadMicrophone();if(Time.realtimeSinceStartup-started>=PhoneVoiceNoteRules.Seconds)Stop();}
    catch(Exception e){recorder=null;draft=null;InputLevel=0;MicrophoneStatus=e.Message;mod.MediaWarning("Capture vocal : "+e.Message+" | échantillons="+capturedSamples);mod.LocalStatus(e.Message);}
   }
   if(Sending&&Time.realtimeSinceStartup>deadline){upload="";mod.LocalStatus("Envoi du vocal expiré.");}

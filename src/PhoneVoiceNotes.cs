@@ -90,7 +90,7 @@ public sealed class PhoneNoteRecorder
         // The elapsed time decides the length: samples are padded with silence or truncated to
         // elapsed × rate, capped at 15 s. For example, 2.5 s at 8 kHz with 18000 captured samples
         // gives 20000, so 2000 zeros are appended.
-        var count = (int)Math.Min((double)outputRate * PhoneVoiceNoteRules.Seconds, elapsed * outputRate);
+        var count = (int)Math.Min(outputRate * PhoneVoiceNoteRules.Seconds, elapsed * outputRate);
         while (samples.Count < count) samples.Add(0);
         return PhoneVoiceNoteRules.Pack(samples.Take(count).ToArray(), outputRate);
     }

@@ -150,10 +150,10 @@ namespace BravoLia.Telephone
         for(int i=0;i<samples.Length;i++)
         {
             float time=i/24000f;
-            int first=call?choice switch{0=>440,1=>660,_=>520}:choice switch{0=>880,1=>740,_=>1040};
+            int baseTone=call?choice switch{0=>440,1=>660,_=>520}:choice switch{0=>880,1=>740,_=>1040};
             // Choice 1 adds 220 Hz on alternate eighths of a second (call: 660 then 880 Hz);
             // choice 2 steps up 0, 110, 220, 330 Hz every 0.1 s.
-            float tone=first+(choice==1?(int)(time*8)%2*220:0)+(choice==2?(int)(time*10)%4*110:0);
+            float tone=baseTone+(choice==1?(int)(time*8)%2*220:0)+(choice==2?(int)(time*10)%4*110:0);
             // Call tones sound twice, from 0 to 0.3 s and from 0.45 to 0.75 s; message tones sound
             // once for 0.45 s.
             bool on=call?(time<.3f||(time>.45f&&time<.75f)):time<.45f;
@@ -183,7 +183,7 @@ public static class PhoneStreamPcm
     /// 480 samples is one 10 ms frame at 48 kHz.
     /// </summary>
     public const int Rate=48000;public const int FrameSamples=480;
-    public static byte[] Pack(short[] samples,int rate=48000)
+    public static byte[] Pack(short[] samples,int rate=Rate)
     {
         // A frame must hold exactly rate/100 samples: 160, 320 or 480.
         if(!(rate==16000||rate==32000||rate==PhoneStreamPcm.Rate)||samples==null||samples.Length!=rate/100)throw new ArgumentException("Trame PCM invalide.");
