@@ -382,7 +382,7 @@ public class JobTests
         passer.Member.Rig.transform.position = new UnityEngine.Vector3(3, 0, 0);
         short[] hello = Enumerable.Range(0, 480).Select(i => (short)(8000 * System.Math.Sin(i / 10.0))).ToArray();
         LabFusion.Voice.Unity.UnityVoiceSpeaker Heard(PhonePlayer listener, PhonePlayer speaker) => As(listener, () => (LabFusion.Voice.Unity.UnityVoiceSpeaker)LabFusion.Voice.VoiceInfo.VoiceManager.GetSpeaker(speaker.Member.PlayerID));
-        int Nodes() => ((System.Collections.IDictionary)VoiceSource(passer, "broadcasts")).Count;
+        int Nodes() => ((System.Collections.IDictionary)VoiceSource(passer, "speakers")).Count;
         lobby.Speak(guest, hello); lobby.Run(0.2f);
         Assert.NotEmpty(Heard(host, guest).Played);
         Sing(host);
